@@ -1,0 +1,12 @@
+using Foundation;
+
+namespace MacInstaller
+{
+	[Register ("WizardPageNoXCode")]
+	partial class WizardPageNoXCode
+	{
+		void ReleaseDesignerOutlets ()
+		{
+		}
+	}
+}
