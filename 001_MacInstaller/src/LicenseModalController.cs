@@ -10,7 +10,7 @@ using Foundation;
 using AppKit;
 using Mono.Unix;
 using Xamarin.Web.Installer;
-using Xamarin.Web.Installer.Constants;
+using static Xamarin.Web.Installer.Constants;
 
 namespace MacInstaller
 {

@@ -19,7 +19,7 @@ using System.Collections.Concurrent;
 using Foundation;
 using AppKit;
 using Xamarin.Web.Installer;
-using Xamarin.Web.Installer.Constants;
+using static Xamarin.Web.Installer.Constants;
 using CoreGraphics;
 using Xamarin.Web.Installer.Installer;
 using Mono.Unix;

@@ -15,7 +15,7 @@ using AppKit;
 using Xamarin.Web.Installer;
 using Mono.Unix;
 using CoreGraphics;
-using Xamarin.Web.Installer.Constants;
+using static Xamarin.Web.Installer.Constants;
 using Xamarin.Web.Installer.Installer;
 using static Mono.Unix.Catalog;
 

@@ -82,20 +82,20 @@ namespace MacInstaller
 			// adds an Aborted entry flagged as abort or interrupt. Every run ends with Done, and
 			// all of these are logged before the writers quit.
 			if (installState.Failure) {
-				Utilities.LogStatus (InstallationStatus.Failure, installState.FailureCause, exception: null, abortOrInterrupt: false);
+				Utilities.LogStatus (InstallationStatus.Failed, installState.FailureCause, ex: null, storeInGlobalState: false);
 			} else {
-				Utilities.LogStatus (installState.Status, installState.FailureCause, exception: null, abortOrInterrupt: false);
+				Utilities.LogStatus (installState.Status, installState.FailureCause, ex: null, storeInGlobalState: false);
 			}
 
 			if (!installState.AllStepsCompleted) {
-				if (installState.Status == InstallationStatus.Aborted) {
+				if (installState.Status == InstallationStatus.AbortedByUser) {
 					var currentPageName = installState.AbortedPageName;
 				}
 
-				Utilities.LogStatus (InstallationStatus.Aborted, InstallationFailureCause.None, exception: null, abortOrInterrupt: true);
+				Utilities.LogStatus (InstallationStatus.AbortedByUser, InstallationFailureCause.None, ex: null, storeInGlobalState: true);
 			}
 
-			Utilities.LogStatus (InstallationStatus.Done, installState.FailureCause, exception: null, abortOrInterrupt: false);
+			Utilities.LogStatus (InstallationStatus.Completed, installState.FailureCause, ex: null, storeInGlobalState: false);
 
 			Xamarin.Web.Installer.TasksManager.Instance.Stop ();
 			Log.QuitWriters ();

@@ -175,7 +175,7 @@ namespace MacInstaller {
 			// recorded even when no page gets enabled.
 			iis.XcodeRequirement = await Utilities.IsXcodeRequired();
 
-			if (InstallationState.Instance.XcodeRequirement == XcodeRequirementStatus.ReadyAlreadyInstalled) {
+			if (InstallationState.Instance.XcodeRequirement == XcodeRequirementStatus.NotRequired) {
 				Log.Debug ("Xcode installed, no need to remind.");
 				return;
 			}

@@ -704,7 +704,7 @@ namespace MacInstaller {
 							Xamarin.Web.Installer.Utilities.LogStatus (InstallationStatus.Failed, InstallationFailureCause.Unknown, null, true);
 							iis.Failure = true;
 						} else {
-							Xamarin.Web.Installer.Utilities.LogStatus (InstallationStatus.Success, InstallationFailureCause.Unknown, null, true);
+							Xamarin.Web.Installer.Utilities.LogStatus (InstallationStatus.Successful, InstallationFailureCause.Unknown, null, true);
 							iis.ErrorContext = null;
 							iis.Failure = false;
 							break;
@@ -758,7 +758,7 @@ namespace MacInstaller {
 					break;
 				}
 				
-				Xamarin.Web.Installer.Utilities.LogStatus (InstallationStatus.Success, InstallationFailureCause.Unknown, null, true);
+				Xamarin.Web.Installer.Utilities.LogStatus (InstallationStatus.Successful, InstallationFailureCause.Unknown, null, true);
 
 				// The running total is capped at 100.
 				progress = progressSoFar + percentPerIteration;
@@ -798,7 +798,7 @@ namespace MacInstaller {
 				SetDownloadProgressVisibility (false);
 				Log.Info ("Installation completed successfully");
 				UpdateCurrentItemStatus (Catalog.GetString ("Installation successful."));
-				Xamarin.Web.Installer.Utilities.LogStatus (InstallationStatus.Success, InstallationFailureCause.Unknown, null, true);
+				Xamarin.Web.Installer.Utilities.LogStatus (InstallationStatus.Successful, InstallationFailureCause.Unknown, null, true);
 				if (Owner != null) {
 					ContinueButtonState = ContinueButtonStates.Next;
 					Owner.HideBottomLabel ();

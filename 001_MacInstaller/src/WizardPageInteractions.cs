@@ -303,8 +303,8 @@ namespace MacInstaller
 					} catch (Exception ex) {
 						Log.Exception ("Exception during user interaction for software item {0}", ex, owner.Name);
 						Log.Info (String.Format ("Please run the installer again, and file a bug: {0}", Constants.FWLink.BugReport));
-						state.Status = Xamarin.Web.Installer.Reporting.InstallationStatus.InternalFailure;
-						Utilities.LogStatus (Xamarin.Web.Installer.Reporting.InstallationStatus.InternalFailure);
+						state.Status = Xamarin.Web.Installer.Reporting.InstallationStatus.Failed;
+						Utilities.LogStatus (Xamarin.Web.Installer.Reporting.InstallationStatus.Failed);
 						ErrorService.Instance.Post (
 							String.Format (Mono.Unix.Catalog.GetString ("Exception while interacting with user in software item {0}"), owner.Name),
 							ErrorLocation.Installer,

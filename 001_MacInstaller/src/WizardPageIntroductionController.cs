@@ -16,7 +16,7 @@ using Foundation;
 using AppKit;
 using CoreGraphics;
 using Xamarin.Web.Installer;
-using Xamarin.Web.Installer.Constants;
+using static Xamarin.Web.Installer.Constants;
 using Xamarin.Web.Installer.Reporting;
 
 using Advocate.Xcode;

@@ -8,7 +8,7 @@ using AppKit;
 using Foundation;
 using Microsoft.VisualStudio.Mac.Shared.UserData;
 using Xamarin.Web.Installer;
-using Xamarin.Web.Installer.Constants;
+using static Xamarin.Web.Installer.Constants;
 using Xamarin.Web.Installer.Reporting;
 
 using Advocate.Xcode;

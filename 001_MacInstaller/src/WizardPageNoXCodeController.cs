@@ -12,7 +12,7 @@ using AppKit;
 using Foundation;
 using Microsoft.VisualStudio.Mac.Shared.UserData;
 using Xamarin.Web.Installer;
-using Xamarin.Web.Installer.Constants;
+using static Xamarin.Web.Installer.Constants;
 using Xamarin.Web.Installer.Reporting;
 using Mono.Unix;
 
@@ -55,7 +55,7 @@ namespace MacInstaller
 			base.AwakeFromNib ();
 			// NotInstalled gives "Get Xcode"; every other status, such as Outdated, gives "Update
 			// Xcode".
-			GetXcodeButton.Title = InstallationState.Instance.XcodeRequirement == XcodeRequirementStatus.NotInstalled ? Catalog.GetString("Get Xcode") : Catalog.GetString("Update Xcode");
+			GetXcodeButton.Title = InstallationState.Instance.XcodeRequirement == XcodeRequirementStatus.IsNotInstalled ? Catalog.GetString("Get Xcode") : Catalog.GetString("Update Xcode");
 		}
 
 		public override WizardPages SelectNextPage ()
@@ -71,9 +71,9 @@ namespace MacInstaller
 			// method returns before disabling Go Back or enabling the button.
 			if (!Directory.Exists ("/Applications"))
 				return;
-			if (InstallationState.Instance.XcodeRequirement == XcodeRequirementStatus.Satisfied)
+			if (InstallationState.Instance.XcodeRequirement == XcodeRequirementStatus.NotRequired)
 				return;
-			if (InstallationState.Instance.XcodeRequirement == XcodeRequirementStatus.Outdated) {
+			if (InstallationState.Instance.XcodeRequirement == XcodeRequirementStatus.IsRequired) {
 				var v = Utilities.GetMinimumRequiredXcodeVersion (InstallationState.Instance.SoftwareItems.Values);
 				// Replaces the literal "Xcode®" in the localized title, so a translation without
 				// that exact token stays unchanged. For example, with v of 10.1 the English title

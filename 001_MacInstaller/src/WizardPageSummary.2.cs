@@ -14,9 +14,9 @@ using Microsoft.VisualStudio.Telemetry;
 using Mono.Unix;
 using Xamarin.Installer.Common;
 using Xamarin.Web.Installer;
-using Xamarin.Web.Installer.Constants;
+using static Xamarin.Web.Installer.Constants;
 using Xamarin.Web.Installer.Reporting;
-using Xamarin.Web.Installer.Utilities;
+using static Xamarin.Web.Installer.Utilities;
 using Xamarin.Web.Installer.Workflow;
 
 namespace MacInstaller {
@@ -103,7 +103,7 @@ namespace MacInstaller {
 			if (state.XcodeRequirement == XcodeRequirementStatus.RequiredMetWithLicenseNotAccepted) {
 				NoXCodeReminder.Hidden = true;
 			} else {
-				NoXCodeReminder.StringValue = state.XcodeRequirement == XcodeRequirementStatus.RequiredButMissing 
+				NoXCodeReminder.StringValue = state.XcodeRequirement == XcodeRequirementStatus.IsNotInstalled 
 					? Catalog.GetString ("Friendly reminder to install Xcode.")
 					: Catalog.GetString ("Friendly reminder to update Xcode.");
 			}

@@ -377,12 +377,12 @@ namespace Xamarin.Web.Installer
 				success = false;
 
 				Utilities.LogStatus (
-					status: InstallationStatus.Failure,
-					failure: InstallationFailureCause.NetworkConnectionOrSever,
-					exception: ex,
-					failureFound: true,
-					failureDescription: itemUrl,
-					stage: "Download");
+					status: InstallationStatus.Failed,
+					failureCause: InstallationFailureCause.NetworkConnectionOrSever,
+					ex: ex,
+					storeInGlobalState: true,
+					itemName: itemUrl,
+					state: "Download");
 			}
 
 			if (!success) {

@@ -1,0 +1,10 @@
+namespace Xamarin.Web.Installer
+{
+	public enum DownloadServiceOperationKind
+	{
+		Starting,
+		Download,
+		Downloading,
+		Verifying
+	}
+}

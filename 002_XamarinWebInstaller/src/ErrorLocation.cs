@@ -1,0 +1,13 @@
+namespace Xamarin.Web.Installer
+{
+	public enum ErrorLocation
+	{
+		Other,
+		TasksManager,
+		DownloadService,
+		Installer,
+		Installation,
+		Retryable,
+		Permanent
+	}
+}

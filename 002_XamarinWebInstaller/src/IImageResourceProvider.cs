@@ -1,0 +1,7 @@
+namespace Xamarin.Web.Installer
+{
+	public interface IImageResourceProvider
+	{
+		IImageResource Load (string name);
+	}
+}

@@ -1,0 +1,6 @@
+namespace Xamarin.Web.Installer
+{
+	interface IInstrumentationHandler
+	{
+	}
+}

@@ -1,0 +1,7 @@
+namespace Xamarin.Web.Installer
+{
+	public interface IUtilitiesConfigurationProvider
+	{
+		UtilitiesConfiguration Create ();
+	}
+}

@@ -1,0 +1,14 @@
+namespace Xamarin.Web.Installer.Installer
+{
+	public enum UserSelectionState
+	{
+		Unknown,
+		Default,
+		None,
+		Selected,
+		Unselected,
+		Deselected,
+		Ignored,
+		NeedsInstall
+	}
+}

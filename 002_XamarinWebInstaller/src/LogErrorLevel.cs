@@ -1,0 +1,11 @@
+namespace Xamarin.Web.Installer
+{
+	public enum LogErrorLevel
+	{
+		Debug,
+		Info,
+		Warning,
+		Error,
+		Exception
+	}
+}

@@ -1,0 +1,8 @@
+namespace Xamarin.Web.Installer
+{
+	public enum NotificationKind
+	{
+		Status,
+		Progress
+	}
+}

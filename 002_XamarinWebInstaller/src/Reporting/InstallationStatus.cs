@@ -1,0 +1,15 @@
+namespace Xamarin.Web.Installer.Reporting
+{
+	public enum InstallationStatus
+	{
+		InvalidStatus,
+		InProgress,
+		Successful,
+		PartialSuccess,
+		AlreadyInstalled,
+		Completed,
+		Failed,
+		AbortedByUser,
+		UnhandledException
+	}
+}

@@ -1,0 +1,7 @@
+namespace Xamarin.Web.Installer.Reporting.Models
+{
+	public enum ReportStatus
+	{
+		Unknown
+	}
+}

@@ -1,0 +1,54 @@
+namespace Xamarin.Web.Installer.Resources {
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal class Xamarin_Web_Installer_Installer_InstallationState {
+        
+        private static global::System.Resources.ResourceManager resourceMan;
+        
+        private static global::System.Globalization.CultureInfo resourceCulture;
+        
+        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
+        internal Xamarin_Web_Installer_Installer_InstallationState() {
+        }
+        
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                if (object.ReferenceEquals(resourceMan, null)) {
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Xamarin.Web.Installer.Resources.Xamarin.Web.Installer.Installer.InstallationState", typeof(Xamarin_Web_Installer_Installer_InstallationState).Assembly);
+                    resourceMan = temp;
+                }
+                return resourceMan;
+            }
+        }
+        
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Globalization.CultureInfo Culture {
+            get {
+                return resourceCulture;
+            }
+            set {
+                resourceCulture = value;
+            }
+        }
+
+        internal static string CannotContinueWithoutManifest {
+            get {
+                return ResourceManager.GetString("CannotContinueWithoutManifest", resourceCulture);
+            }
+        }
+
+        internal static string CannotWriteManifestToFile {
+            get {
+                return ResourceManager.GetString("CannotWriteManifestToFile", resourceCulture);
+            }
+        }
+
+        internal static string NoManifestFile {
+            get {
+                return ResourceManager.GetString("NoManifestFile", resourceCulture);
+            }
+        }
+    }
+}

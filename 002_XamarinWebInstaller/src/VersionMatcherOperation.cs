@@ -1,0 +1,12 @@
+namespace Xamarin.Web.Installer
+{
+	public enum VersionMatcherOperation
+	{
+		LessThan,
+		LessOrEqual,
+		Equal,
+		GreaterOrEqual,
+		Greater,
+		Not
+	}
+}

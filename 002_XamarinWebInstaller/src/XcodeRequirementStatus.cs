@@ -1,0 +1,11 @@
+namespace Xamarin.Web.Installer
+{
+	public enum XcodeRequirementStatus
+	{
+		NotRequired,
+		IsRequired,
+		IsNotInstalled,
+		InstalledCorrectVersion,
+		RequiredMetWithLicenseNotAccepted
+	}
+}
