@@ -5,6 +5,7 @@ namespace Xamarin.Web.Installer
 		LogErrorLevel TriggerLevel { get; set; }
 		uint ID { get; set; }
 		bool Quit { get; set; }
+		System.Threading.Thread WorkerThread { get; }
 		void Enqueue (IErrorContext context);
 	}
 }

@@ -121,7 +121,7 @@ namespace Xamarin.Web.Installer
 			if (String.IsNullOrEmpty (path))
 				throw new ArgumentNullException ("path");
 
-			if (!Utilities.FileExists (path, useFileSystem: true))
+			if (!Utilities.FileExists (path))
 				throw new InstallException (String.Format ("DMG image '{0}' does not exist.", path));
 
 			string dmgMountdir = null;
@@ -252,11 +252,11 @@ namespace Xamarin.Web.Installer
 						// the installer run below works on a bundle without them, and the source
 						// bundle is left as it was.
 						activationTool = Path.Combine (tempPkgPath, "Contents", "Resources", "InstallationCheck");
-						if (Utilities.FileExists (activationTool, useFileSystem: true))
+						if (Utilities.FileExists (activationTool))
 							File.Delete (activationTool);
 
 						activationTool = activationTool + ".strings";
-						if (Utilities.FileExists (activationTool, useFileSystem: true))
+						if (Utilities.FileExists (activationTool))
 							File.Delete (activationTool);
 
 						// From here on, path names the temporary copy, which the finally block
@@ -516,7 +516,7 @@ namespace Xamarin.Web.Installer
 			} catch {
 				return false;
 			} finally {
-				if (Utilities.FileExists (tempFile, useFileSystem: true)) {
+				if (Utilities.FileExists (tempFile)) {
 					try {
 						File.Delete (tempFile);
 					} catch {

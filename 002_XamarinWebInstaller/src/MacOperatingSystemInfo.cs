@@ -37,7 +37,7 @@ namespace Xamarin.Web.Installer
 
 			string val;
 			int i64;
-			if (Utilities.RunSysctl ("hw.optional.x86_64", out val, asRoot: true) && Int32.TryParse (val, out i64))
+			if (Utilities.RunSysctl ("hw.optional.x86_64", out val) && Int32.TryParse (val, out i64))
 				ret = i64 == 1;
 
 			return ret;

@@ -694,7 +694,7 @@ namespace Xamarin.Web.Installer
                 if (!Directory.Exists (logFilesPath))
                     Directory.CreateDirectory (logFilesPath);
 
-                fileLoggerId = Log.RegisterLogger (new FileLogger (logFilePath, isFixedFile: true));
+                fileLoggerId = Log.RegisterLogger (new FileLogger (logFilePath));
             } catch (Exception ex) {
                 Log.Exception ("Failed to register file logger", ex);
             }
@@ -944,7 +944,7 @@ namespace Xamarin.Web.Installer
                 // Not fatal
             }
 
-            iis.SetInstallationPath (baseFilePath, fallback: true);
+            iis.SetInstallationPath (baseFilePath, force: true);
         }
 
         public static string GetEmbeddedInstallationSizes (bool quiet = true, bool throwOnMissing = false)
@@ -1380,6 +1380,11 @@ namespace Xamarin.Web.Installer
         public static bool FileExists (string filePath, bool followSymlinks = true)
         {
             return Config.FileExists (filePath, followSymlinks);
+        }
+
+        public static string GetPathFileName (string path)
+        {
+            return Path.GetFileName (path?.TrimEnd ('/'));
         }
 
         public static bool IsFileExecutable (string binaryPath, string name = null, bool silent = false)

@@ -952,34 +952,34 @@ namespace Xamarin.Web.Installer.Installer {
 			IList <IAndroidComponent> set = GetInstanceComponentSet (selectedSdk);
 			IList<IAndroidComponent> components = set.AllPlatforms ();
 			if (components.AnyOutdated ())
-				Append (sb, Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadAPIs);
+				Append (sb, Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadAPIs);
 
 			components = set.AllPlatformTools ();
 			if (components.AnyOutdated ())
-				Append (sb, Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadPlatformTools);
+				Append (sb, Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadPlatformTools);
 
 			if (set.AllTools ().AnyOutdated ())
-				Append (sb, Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadTools);
+				Append (sb, Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadTools);
 
 			if (set.AllBuildTools ().AnyOutdated ())
-				Append (sb, Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadBuildTools);
+				Append (sb, Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadBuildTools);
 
 			if (set.AllAddons ().AnyOutdated ())
-				Append (sb, Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadAddons);
+				Append (sb, Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadAddons);
 
 			if (avdImagesNeedUpdate)
-				Append (sb, Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_UpdateAVDS);
+				Append (sb, Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_UpdateAVDS);
 
 			if (set.AllNDK ().AnyOutdated ())
-				Append (sb, Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadNDK);
+				Append (sb, Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_DownloadNDK);
 
 			if (sb.Length == 0) {
 				linkTitle = title = detail = null;
 				return false;
 			}
 
-			linkTitle = Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_LinkTitle;
-			title = Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_Title;
+			linkTitle = Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_LinkTitle;
+			title = Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AdditionalInfo_Title;
 			detail = sb.ToString ();
 
 			return true;
@@ -1030,7 +1030,7 @@ namespace Xamarin.Web.Installer.Installer {
 
 			try {
 				Log.Info("Installing Android SDK and components.");
-				UpdateStatus(Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.Status_Installing);
+				UpdateStatus(Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.Status_Installing);
 				OnInstallationStart ();
 				KillAndroidProcesses (selectedSdk.Path);
 				// Subscribing inside the try means the finally block removes the handler even when
@@ -1050,7 +1050,7 @@ namespace Xamarin.Web.Installer.Installer {
 					} catch (InstallException) {
 						throw;
 					} catch (Exception ex) {
-						throw new InstallException (Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AVDCreationFailed, ex);
+						throw new InstallException (Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AVDCreationFailed, ex);
 					} finally {
 						UpdateStatus (String.Empty);
 					}
@@ -1074,7 +1074,7 @@ namespace Xamarin.Web.Installer.Installer {
 				throw;
 			} catch (Exception ex) {
 				Utilities.LogStatus (InstallationStatus.Failed, InstallationFailureCause.Other, ex, true, "Android SDK", "Install");
-				throw new InstallException (Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AndroidInstallFailed, ex);
+				throw new InstallException (Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.AndroidInstallFailed, ex);
 			} finally {
 				OnInstallationEnd ();
 				installer.InstallationProgress -= InstallerInstallationProgress;
@@ -1192,7 +1192,7 @@ namespace Xamarin.Web.Installer.Installer {
 
 				Exception ex = null;
 
-				UpdateStatus(Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.Status_CreatingAVD, avdInfo.Name);
+				UpdateStatus(Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.Status_CreatingAVD, avdInfo.Name);
 				try {
 					CreateAvd (basePath, avdInfo, avdList);
 				} catch (InstallException ie) {
@@ -1613,12 +1613,12 @@ namespace Xamarin.Web.Installer.Installer {
 				if (status != 0) {
 					Log.Info ("{0} returned with error code {1}, output follows", mkSdCardCommand, status);
 					Log.Info (output);
-					throw new InstallException (Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed);
+					throw new InstallException (Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed);
 				}
 			} catch (InstallException) {
 				throw;
 			} catch (Exception ex) {
-				throw new InstallException (Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed, ex);
+				throw new InstallException (Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed, ex);
 			}
 
 			Log.Debug ("Android Emulator '{0}' created in '{1}'.", name, avdPath);
@@ -1652,7 +1652,7 @@ namespace Xamarin.Web.Installer.Installer {
 
 				return list;
 			} catch (Exception ex) {
-				throw new InstallException (Web.Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.CouldNotGetComponentList, ex);
+				throw new InstallException (Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.CouldNotGetComponentList, ex);
 			}
 		}
 

@@ -304,7 +304,7 @@ namespace Xamarin.Web.Installer.Installer {
 			string mem_s;
 			ulong memsize = 0;
 
-			if (!Utilities.RunSysctl ("hw.memsize", out mem_s, throwOnFailure: false) || !UInt64.TryParse (mem_s, out memsize)) {
+			if (!Utilities.RunSysctl ("hw.memsize", out mem_s) || !UInt64.TryParse (mem_s, out memsize)) {
 				Log.Warning ("Failed to determine RAM size");
 				return 0;
 			}
@@ -321,7 +321,7 @@ namespace Xamarin.Web.Installer.Installer {
 			nxSupported = false;
 
 			string vendor;
-			if (!Utilities.RunSysctl ("machdep.cpu.vendor", out vendor, throwOnFailure: false)) {
+			if (!Utilities.RunSysctl ("machdep.cpu.vendor", out vendor)) {
 				Log.Info ("Unable to determine CPU vendor");
 				return false;
 			}
@@ -335,7 +335,7 @@ namespace Xamarin.Web.Installer.Installer {
 				Log.Debug ("CPU Name: {0}", brand);
 
 			string feature_set;
-			if (!Utilities.RunSysctl ("machdep.cpu.features", out feature_set, throwOnFailure: false)) {
+			if (!Utilities.RunSysctl ("machdep.cpu.features", out feature_set)) {
 				Log.Info ("Unable to determine whether CPU supports the VT-X feature");
 				return false;
 			}
@@ -344,7 +344,7 @@ namespace Xamarin.Web.Installer.Installer {
 			// extended list marks NX.
 			vtSupported = feature_set.Split (new [] { ' ' }).Contains ("VMX", StringComparer.OrdinalIgnoreCase);
 
-			if (!Utilities.RunSysctl ("machdep.cpu.extfeatures", out feature_set, throwOnFailure: false)) {
+			if (!Utilities.RunSysctl ("machdep.cpu.extfeatures", out feature_set)) {
 				Log.Info ("Unable to determine whether CPU supports the NX feature");
 				return false;
 			}

@@ -148,7 +148,7 @@ namespace Xamarin.Web.Installer.Installer
 		{
 			foreach (string p in runtimePaths) {
 				string candidate = Path.Combine (basePath, p);
-				if (File.Exists (candidate) && Utilities.IsFileExecutable (candidate, "Mono runtime", checkOSArch: true)) {
+				if (File.Exists (candidate) && Utilities.IsFileExecutable (candidate, "Mono runtime")) {
 					Log.Info ("Found Mono runtime for Xamarin.Android: {0}", candidate);
 					path = candidate;
 				}

@@ -40,7 +40,7 @@ namespace Xamarin.Web.Installer.Installer
 			InstalledVersion = null;
 			Version configured = null;
 			Version installed = null;
-			var wasDetected = Utilities.GetMacPackageVersions ("Xamarin.Mac", Info.Version, InstallationBasePath, ref configured, ref installed);
+			var wasDetected = Utilities.GetMacPackageVersions ("Xamarin.Mac", Info.Version, InstallationBasePath, out configured, out installed);
 			if (wasDetected && VerifyXamarinMacIsReallyThere (InstallationBasePath)) {
 				// Installed is claimed only for a major version above zero, while the update check
 				// compares versions on its own terms. For example, configured 1.4 and installed

@@ -248,6 +248,22 @@ namespace Xamarin.Installer.Common
 				return null;
 			return new Version (v.Major, Math.Max (v.Minor, 0), Math.Max (v.Build, 0), Math.Max (v.Revision, 0));
 		}
+
+		/// <summary>
+		/// Copy of the version with each part given as zero or more put in place of the version's own,
+		/// and the parts still unset left out, so the result is a valid Version (2.3.1 with revision 45
+		/// gives 2.3.1.45; 2.3 with revision 45 gives 2.3.0.45).
+		/// </summary>
+		public static Version CloneValidVersion (this Version v, int major = -1, int minor = -1, int build = -1, int revision = -1)
+		{
+			if (v == null)
+				return null;
+			int [] parts = { major >= 0 ? major : v.Major, minor >= 0 ? minor : v.Minor, build >= 0 ? build : v.Build, revision >= 0 ? revision : v.Revision };
+			int count = parts [3] >= 0 ? 4 : parts [2] >= 0 ? 3 : 2;
+			for (int i = 0; i < count; i++)
+				parts [i] = Math.Max (parts [i], 0);
+			return count == 4 ? new Version (parts [0], parts [1], parts [2], parts [3]) : count == 3 ? new Version (parts [0], parts [1], parts [2]) : new Version (parts [0], parts [1]);
+		}
 	}
 
 	public static class Helpers
