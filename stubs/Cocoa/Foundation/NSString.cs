@@ -73,10 +73,21 @@ namespace Foundation
 
 		public NSAttributedString () : this (string.Empty) { }
 		public NSAttributedString (string str) { text = str ?? string.Empty; }
-		public NSAttributedString (string str, NSDictionary attributes) : this (str) { }
+		public NSAttributedString (string str, NSDictionary attributes) : this (str) { Attributes = attributes; }
 		// AppKit's form: font and foreground color (an NSFont and an NSColor).
-		public NSAttributedString (string str, NSObject font = null, NSObject foregroundColor = null) : this (str) { }
-		public NSAttributedString (NSAttributedString other) : this (other?.text) { }
+		public NSAttributedString (string str, NSObject font = null, NSObject foregroundColor = null) : this (str)
+		{
+			var attributes = new NSMutableDictionary ();
+			if (font != null)
+				attributes [FontAttributeName] = font;
+			if (foregroundColor != null)
+				attributes [ForegroundColorAttributeName] = foregroundColor;
+			Attributes = attributes;
+		}
+		public NSAttributedString (NSAttributedString other) : this (other?.text) { Attributes = other?.Attributes; }
+
+		// The attributes of the whole string (those given at creation; later ones only affect drawing).
+		internal NSDictionary Attributes { get; set; }
 
 		public string Value => text;
 		public nint Length => text.Length;
@@ -97,6 +108,8 @@ namespace Foundation
 
 		public void Append (NSAttributedString str)
 		{
+			if (text.Length == 0 && Attributes == null)
+				Attributes = str?.Attributes;
 			text += str?.Value;
 			TextChanged ();
 		}

@@ -1,3 +1,4 @@
+// Replacement of the outside library's XML helpers (Xamarin.Installer.Common).
 //
 // Reads typed values from manifest elements: a child element's inner text, an attribute, or the
 // text of the first element an XPath selects. The out forms report false when the value is
@@ -7,7 +8,7 @@ using System;
 using System.Globalization;
 using System.Xml;
 
-namespace Xamarin.Web.Installer.Xml
+namespace Xamarin.Installer.Common
 {
 	public static class XmlElementExtensions
 	{
