@@ -65,7 +65,7 @@ namespace MacInstaller
 			try {
 				// Replaces the user data path with a placeholder in logs; any exception is
 				// swallowed so that initialization still proceeds.
-				Log.AnonimizationMappings.TryAdd (UserApplicationDataPath, "<USER_HOME>");
+				Log.AnonymizationMappings.TryAdd (UserApplicationDataPath, "<USER_HOME>");
 			}catch { }
 
 			InitializeInstallerCommon ();

@@ -20,6 +20,7 @@ using static Xamarin.Web.Installer.Utilities;
 using Xamarin.Web.Installer.Workflow;
 
 namespace MacInstaller {
+	using Installer = Xamarin.Web.Installer.Installer;
 	
 	[Register ("WizardPageSummaryController")]
 	public class WizardPageSummaryController : WizardPageBaseController {

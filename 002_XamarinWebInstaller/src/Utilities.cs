@@ -157,6 +157,15 @@ namespace Xamarin.Web.Installer
             alert.RunModal ();
         }
 
+        /// <summary>
+        /// The start-up shared by the installers: the configuration, then the log files.
+        /// </summary>
+        public static void InitializeInstallerCommon ()
+        {
+            Init ();
+            CreateAndRegisterLoggers ();
+        }
+
         public static void Init ()
         {
             if (config != null)

@@ -13,3 +13,8 @@ namespace Xamarin.Installer.PlatformTools
 {
 	static class NamespaceMarker { }
 }
+
+namespace Microsoft.VisualStudio.Mac.Shared.UserData
+{
+	static class NamespaceMarker { }
+}
