@@ -431,8 +431,8 @@ namespace Xamarin.Web.Installer
 			string path = (InstallationListPath ?? String.Empty).Trim ();
 			bool havePath = !String.IsNullOrEmpty (path);
 			// When a path is set but its file is missing, the embedded manifest is tried; it
-			// counts as recovered only if the file then exists at that same path, and any
-			// exception from the fallback is swallowed.
+			// counts as recovered only if the file it was written to exists, and any exception
+			// from the fallback is swallowed.
 			if (!havePath || !File.Exists (path)) {
 				bool patchedUpMissingFile = false;
 
@@ -440,6 +440,7 @@ namespace Xamarin.Web.Installer
 					try {
 						Log.Info ("Manifest file not found. Retrieving the embedded copy.");
 						Utilities.FallBackToEmbeddedManifest (this);
+						path = (InstallationListPath ?? String.Empty).Trim ();
 						patchedUpMissingFile = File.Exists (path);
 					} catch {
 						// ignore, might be due to a process being run without appriopriate rights from within
