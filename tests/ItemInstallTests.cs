@@ -34,7 +34,11 @@ public class ItemInstallTests : IDisposable
 	{
 		lock (setupLock) {
 			if (root == null) {
-				string r = Path.Combine (Path.GetTempPath (), "item-tests-" + Guid.NewGuid ().ToString ("N"));
+				// One folder per user, emptied at the start: a run that ends before the exit handler
+				// leaves only that. (Two runs at once would clash in the macOS folders anyway.)
+				string r = Path.Combine (Path.GetTempPath (), "item-tests-" + Mono.Unix.Native.Syscall.getuid ());
+				if (Directory.Exists (r))
+					Directory.Delete (r, true);
 				string s = Path.Combine (r, "store");
 				BuildStore (s);
 				Directory.CreateDirectory (Path.Combine (r, "home"));
@@ -193,7 +197,9 @@ public class ItemInstallTests : IDisposable
 
 			javaHome = PreferredPath ("java-sdk");
 			Assert.True (File.Exists (Path.Combine (javaHome, "bin", "javac")), javaHome);
-			Assert.Contains ($"export JAVA_HOME=\"{javaHome}\"", File.ReadAllText (Path.Combine (Utilities.HomeDirectory, ".ms_openjdk_config")));
+			// The item fixes its home folder once per process: the one holding ~/Library/Developer/Xamarin/jdk/<jdk>.
+			string itemHome = Path.GetFullPath (Path.Combine (javaHome, "..", "..", "..", "..", ".."));
+			Assert.Contains ($"export JAVA_HOME=\"{javaHome}\"", File.ReadAllText (Path.Combine (itemHome, ".ms_openjdk_config")));
 			ISoftwareItem again = Fresh (item);
 			Assert.False (again.NeedsUpdate ());
 			Assert.Equal (new Version (11, 0, 10, 9), again.InstalledVersion);

@@ -60,6 +60,11 @@ namespace MacInstaller
 			NSRunningApplication.CurrentApplication.Terminate ();
 		}
 
+		public static void OpenUrlInDefaultBrowser (string url)
+		{
+			NSWorkspace.SharedWorkspace.OpenUrl (new NSUrl (url));
+		}
+
 		public static void InitializeInstaller ()
 		{
 			try {

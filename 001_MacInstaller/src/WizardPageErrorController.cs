@@ -9,6 +9,7 @@
 using Foundation;
 using AppKit;
 using System;
+using System.Linq;
 using System.CodeDom.Compiler;
 using static Mono.Unix.Catalog;
 using CoreGraphics;

@@ -158,8 +158,8 @@ namespace MacInstaller {
 						ErrorService.Instance.Post (
 							string.Format (Catalog.GetString ("{0} not found."), appName),
 							ErrorLocation.Installation,
-							exception: null,
-							details: string.Format (Catalog.GetString ("{0} application bundle not found in '{1}'"), appName, appPath));
+							ex: null,
+							detail: string.Format (Catalog.GetString ("{0} application bundle not found in '{1}'"), appName, appPath));
 						return;
 					}
 
@@ -178,8 +178,8 @@ namespace MacInstaller {
 						ErrorService.Instance.Post (
 							string.Format (Catalog.GetString ("{0} failed to start."), appName),
 							ErrorLocation.Installation,
-							exception: null,
-							details: string.Format (Catalog.GetString ("Exit code from /usr/bin/open was {0}"), exitCode));
+							ex: null,
+							detail: string.Format (Catalog.GetString ("Exit code from /usr/bin/open was {0}"), exitCode));
 					} else {
 						canClose = true;
 					}

@@ -315,6 +315,12 @@ namespace Xamarin.Web.Installer
 			return t.StringSize (attributes);
 		}
 
+		public static NSMutableAttributedString GetAttributedStringWithHyperlinks (this NSAttributedString message)
+		{
+			List <NSUrl> links = null;
+			return GetAttributedStringWithHyperlinks (message, ref links);
+		}
+
 		public static NSMutableAttributedString GetAttributedStringWithHyperlinks (this NSAttributedString message, ref List <NSUrl> links)
 		{
 			// Any list passed in is replaced. The method returns the found links in the order
@@ -347,7 +353,7 @@ namespace Xamarin.Web.Installer
 			return messageString;
 		}
 
-		public static NSAttributedString GetStyledString (string str, NSColor color, NSFont font, int indent)
+		public static NSAttributedString GetStyledString (this string str, NSColor color, NSFont font, int indent = 0)
 		{
 			var dict = new NSMutableDictionary ();
 			dict.Add (NSStringAttributeKey.Font, font);
@@ -406,7 +412,7 @@ namespace Xamarin.Web.Installer
 		}
 
 
-		public static IImageResource GetImageResource (string name)
+		public static IImageResource GetImageResource (this string name)
 		{
 			var ret = Utilities.ImageResourceProvider.Load (name);
 			// Falls back to "missingimage_step" when the named image or its object is missing. The

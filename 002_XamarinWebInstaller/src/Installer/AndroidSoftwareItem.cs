@@ -67,6 +67,8 @@ namespace Xamarin.Web.Installer.Installer {
 			public bool UseDefaultSdkLocation { get; set; }
 			public bool UpdateAVDs { get; set; }
 			public IList<AndroidSdkInstance> AvailableSdks { get; internal set; }
+			// The components the item installs, as computed for the first discovered SDK.
+			public IList<IAndroidComponent> InstallationSet => Installer.DiscoveredSdkInstances?.FirstOrDefault (i => i != null)?.ComponentsForInstallation;
 
 			internal AndroidSelectSdkInteraction (ISoftwareItem owner, AndroidSDKInstaller installer)
 			{

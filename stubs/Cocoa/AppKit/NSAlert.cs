@@ -1,4 +1,5 @@
 // Stand-in of the macOS AppKit framework (plain replacement, renders nothing): alerts.
+using System;
 using System.Collections.Generic;
 using Foundation;
 
@@ -18,17 +19,54 @@ namespace AppKit
 		Third = 1002,
 	}
 
+	// RunModal shows `== alert ==` with the message, the informative text, the accessory view and
+	// the buttons on the text screen, and waits in a nested main loop until one is clicked.
 	public class NSAlert : NSObject
 	{
-		readonly List<string> buttons = new List<string> ();
+		readonly List<NSButton> buttons = new List<NSButton> ();
 
 		public NSAlertStyle AlertStyle { get; set; }
 		public string MessageText { get; set; } = "";
 		public string InformativeText { get; set; } = "";
+		public NSView AccessoryView { get; set; }
+		public bool ShowsHelp { get; set; }
+		public bool ShowsSuppressionButton { get; set; }
+		public NSImage Icon { get; set; }
+		public NSButton [] Buttons => buttons.ToArray ();
 
-		public void AddButton (string title) => buttons.Add (title);
+		public NSButton AddButton (string title)
+		{
+			var button = new NSButton { Title = title };
+			buttons.Add (button);
+			return button;
+		}
 
-		// Shows the alert and its buttons on the text screen; waits in a nested loop for one of them.
-		public nint RunModal () => (nint) (long) NSAlertButtonReturn.First;
+		// Returns NSAlertButtonReturn.First + the index of the clicked button (an alert without buttons gets OK).
+		public nint RunModal ()
+		{
+			if (buttons.Count == 0)
+				AddButton ("OK");
+			var app = NSApplication.SharedApplication;
+			var content = new NSView ();
+			content.AddSubview (Label (MessageText));
+			content.AddSubview (Label (InformativeText));
+			if (AccessoryView != null)
+				content.AddSubview (AccessoryView);
+			for (int i = 0; i < buttons.Count; i++) {
+				var code = (nint) ((long) NSAlertButtonReturn.First + i);
+				buttons [i].Activated += (sender, e) => app.StopModalWithCode (code);
+				content.AddSubview (buttons [i]);
+			}
+			var window = new NSWindow { ContentView = content };
+			try {
+				return app.RunModalForWindow (window);
+			} finally {
+				window.ContentView = null;
+				content.RemoveFromSuperview ();
+				AccessoryView?.RemoveFromSuperview ();
+			}
+		}
+
+		static NSTextField Label (string text) => new NSTextField { StringValue = text ?? "", Editable = false };
 	}
 }

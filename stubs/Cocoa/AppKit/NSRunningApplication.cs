@@ -7,10 +7,11 @@ namespace AppKit
 	{
 		public static NSRunningApplication CurrentApplication { get; } = new NSRunningApplication ();
 
-		// Ends the main loop, so the program returns from NSApplication.Main.
+		// As a quit request sent to the application: NSApplication.Terminate runs on the main loop
+		// (the delegate may ask the user first), then NSApplication.Main returns.
 		public bool Terminate ()
 		{
-			MainLoop.StopAll ();
+			MainLoop.Post (() => NSApplication.SharedApplication.Terminate (null));
 			return true;
 		}
 	}

@@ -119,6 +119,8 @@ namespace AppKit
 		// The outlet name the nib loader connected the view to (a name for `set` and the screen).
 		internal string OutletName { get; set; }
 		internal NSWindow OwnerWindow { get; set; }
+		// The controller whose view this is: it hears when the view enters or leaves a window.
+		internal NSViewController ViewController { get; set; }
 
 		public virtual CGRect Frame {
 			get => frame;
@@ -163,6 +165,9 @@ namespace AppKit
 		public bool TranslatesAutoresizingMaskIntoConstraints { get; set; } = true;
 		public NSViewResizingMask AutoresizingMask { get; set; }
 		public bool AutoresizesSubviews { get; set; } = true;
+		public bool LayerUsesCoreImageFilters { get; set; }
+		// Nothing animates: the animator proxy is the view itself, so changes apply at once.
+		public NSView Animator => this;
 		public virtual bool IsFlipped => false;
 		public virtual CGSize IntrinsicContentSize => new CGSize (-1, -1);
 		public virtual CGSize FittingSize => frame.Size;
@@ -189,9 +194,11 @@ namespace AppKit
 			if (aView == null || aView == this)
 				return;
 			aView.Superview?.Remove (aView);
+			var oldWindow = aView.Window;
 			subviews.Add (aView);
 			aView.Superview = this;
 			aView.ViewDidMoveToSuperview ();
+			aView.WindowChanged (oldWindow, Window);
 			Changed ();
 		}
 
@@ -210,13 +217,45 @@ namespace AppKit
 
 		internal virtual void Remove (NSView child)
 		{
+			var oldWindow = child.Window;
 			if (subviews.Remove (child)) {
 				child.Superview = null;
 				child.ViewDidMoveToSuperview ();
+				child.WindowChanged (oldWindow, null);
 				Changed ();
 			}
 		}
 
+		// Tells the controllers in the subtree that their views appeared in or left a window.
+		internal void WindowChanged (NSWindow oldWindow, NSWindow newWindow)
+		{
+			if (oldWindow == newWindow)
+				return;
+			var tree = new List<NSView> ();
+			Collect (tree);
+			foreach (var v in tree) {
+				var vc = v.ViewController;
+				if (vc != null && newWindow != null && oldWindow == null) {
+					vc.ViewWillAppear ();
+					vc.ViewDidAppear ();
+					vc.ViewWillLayout ();
+					vc.ViewDidLayout ();
+				} else if (vc != null && newWindow == null) {
+					vc.ViewWillDisappear ();
+					vc.ViewDidDisappear ();
+				}
+				v.ViewDidMoveToWindow ();
+			}
+		}
+
+		void Collect (List<NSView> tree)
+		{
+			tree.Add (this);
+			foreach (var v in subviews)
+				v.Collect (tree);
+		}
+
+		public virtual bool AcceptsFirstMouse (NSEvent theEvent) => false;
 		public virtual void ViewDidMoveToSuperview () { }
 		public virtual void ViewDidMoveToWindow () { }
 		public virtual void DrawRect (CGRect dirtyRect) { }
@@ -254,9 +293,15 @@ namespace AppKit
 		// A view's lines on the text screen (its own text, then its visible subviews').
 		internal virtual void Render (List<string> lines)
 		{
-			foreach (var v in ScreenChildren)
-				if (!v.Hidden)
-					v.Render (lines);
+			NSView shown = null;
+			foreach (var v in ScreenChildren) {
+				if (v.Hidden || v == shown)
+					continue;
+				v.Render (lines);
+				// An untitled checkbox printed the label next to it as its title.
+				if (v is NSButton b && b.IsCheckbox && b.Title.Length == 0)
+					shown = b.NextLabel ();
+			}
 		}
 
 		internal virtual IEnumerable<NSView> ScreenChildren => subviews;

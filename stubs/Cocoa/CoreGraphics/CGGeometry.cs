@@ -23,6 +23,8 @@ namespace CoreGraphics
 		public static nfloat operator * (nfloat a, nfloat b) => new nfloat (a.v * b.v);
 		public static nfloat operator / (nfloat a, nfloat b) => new nfloat (a.v / b.v);
 		public static nfloat operator - (nfloat a) => new nfloat (-a.v);
+		public static nfloat operator ++ (nfloat a) => new nfloat (a.v + 1);
+		public static nfloat operator -- (nfloat a) => new nfloat (a.v - 1);
 		public static bool operator == (nfloat a, nfloat b) => a.v == b.v;
 		public static bool operator != (nfloat a, nfloat b) => a.v != b.v;
 		public static bool operator < (nfloat a, nfloat b) => a.v < b.v;
@@ -73,6 +75,7 @@ namespace CoreGraphics
 		public nfloat Right => X + Width;
 
 		public nfloat GetMinY () => Y;
+		public bool Contains (CGPoint point) => point.X >= X && point.X < X + Width && point.Y >= Y && point.Y < Y + Height;
 		public nfloat GetMaxX () => X + Width;
 
 		public override string ToString () => $"{{{Location}, {Size}}}";

@@ -196,7 +196,6 @@ namespace Xamarin.Installer.AndroidSDK
 		InstallationProgressHandlers progress = new InstallationProgressHandlers ();
 
 		internal IHelpers Helpers { get; }
-		public AndroidManifestType ManifestType { get; }
 		public IList<AndroidSdkInstance> DiscoveredSdkInstances { get; private set; } = new List<AndroidSdkInstance> ();
 
 		/// <summary>
@@ -214,7 +213,6 @@ namespace Xamarin.Installer.AndroidSDK
 		public AndroidSDKInstaller (IHelpers helpers, AndroidManifestType manifestType, Uri repositoryUrl)
 		{
 			Helpers = helpers ?? throw new ArgumentNullException (nameof (helpers));
-			ManifestType = manifestType;
 			this.repositoryUrl = repositoryUrl;
 		}
 
@@ -260,6 +258,36 @@ namespace Xamarin.Installer.AndroidSDK
 				Logger.Info ("Android SDK at '{0}': version {1}, {2} packages installed{3}", i.Path, i.Version, i.Components.Count (c => c.IsInstalled), i.IsDefault ? " (default)" : "");
 			DiscoveredSdkInstances = instances;
 		}
+
+		/// <summary>
+		/// Looks for SDKs in the given folders (and, with <paramref name="includeStandardLocations"/>, where
+		/// Discover () looks); FindInstance then answers for the folders that hold packages.
+		/// </summary>
+		public void Discover (string sdkVersion, IList<string> paths, IHelpers helpers, bool includeStandardLocations)
+		{
+			if (includeStandardLocations)
+				Discover ();
+			LoadRepository ();
+			foreach (string path in paths.Select (NormalizePath).Where (p => p != null)) {
+				Dictionary<string, JavaProperties> installed = ScanInstalled (path);
+				if (installed.Count == 0) {
+					Logger.Log ("No Android SDK packages in '{0}'", path);
+					continue;
+				}
+				foundInstances [path] = CreateInstance (path, installed);
+			}
+		}
+
+		readonly Dictionary<string, AndroidSdkInstance> foundInstances = new Dictionary<string, AndroidSdkInstance> (StringComparer.Ordinal);
+
+		public AndroidSdkInstance FindInstance (string path)
+		{
+			path = NormalizePath (path);
+			return foundInstances.TryGetValue (path ?? "", out AndroidSdkInstance found) ? found : DiscoveredSdkInstances.FirstOrDefault (i => i.Path == path);
+		}
+
+		// The SDKs that Discover () found (the official one among them).
+		public IList<AndroidSdkInstance> MSOpenJDKInstances => DiscoveredSdkInstances;
 
 		/// <summary>
 		/// The given components that the allowed channels (all, when none are given) offer, once per package path.

@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 
 namespace Xamarin.Installer.Common
@@ -133,7 +135,8 @@ namespace Xamarin.Installer.Common
 
 		/// <summary>
 		/// MACOS_TOOLS_DIR when set, else the first folder holding stubs/macos-tools found walking up from
-		/// the program's folder (then from the current folder).
+		/// the program's folder (then from the current folder), else the stubs/macos-tools this library
+		/// was built from (for builds whose output lies outside the source tree).
 		/// </summary>
 		public static string FindToolsDirectory ()
 		{
@@ -149,6 +152,11 @@ namespace Xamarin.Installer.Common
 					if (Directory.Exists (candidate))
 						toolsDir = candidate;
 				}
+			}
+			if (toolsDir == null) {
+				string built = typeof (CommonUtilities).Assembly.GetCustomAttributes<AssemblyMetadataAttribute> ().FirstOrDefault (a => a.Key == "MacOSToolsDir")?.Value;
+				if (!String.IsNullOrEmpty (built) && Directory.Exists (built))
+					toolsDir = Path.GetFullPath (built);
 			}
 			toolsDirSearched = true;
 			return toolsDir;
