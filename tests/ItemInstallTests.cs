@@ -336,7 +336,7 @@ public class ItemInstallTests : IDisposable
 		return ((XmlElement) doc.DocumentElement.SelectSingleNode (setting))?.GetAttribute ("path");
 	}
 
-	static void BuildStore (string dir)
+	internal static void BuildStore (string dir)
 	{
 		string start = Path.Combine (CommonUtilities.FindToolsDirectory (), "..", "server", "start");
 		var psi = new ProcessStartInfo ("python3") { RedirectStandardOutput = true, RedirectStandardError = true };

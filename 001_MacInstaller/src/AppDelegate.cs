@@ -1,6 +1,6 @@
 /*
  * Prepares the installer before its first window: the exception view for fatal errors, the
- * manifest address from the app config (empty keeps the built-in one), the configuration and
+ * manifest and Android repository addresses from the app config (empty keeps the built-in ones), the configuration and
  * log files, the PATH, the interaction views; then shows the main window. Quitting asks first
  * while ConfirmExit is set (the installation page sets it while it installs), and the last
  * window closing quits.
@@ -34,6 +34,11 @@ namespace MacInstaller
 			string manifestUrl = ConfigurationManager.AppSettings ["ManifestUrl"];
 			if (!string.IsNullOrEmpty (manifestUrl))
 				Utilities.ForcedManifestUrl = manifestUrl;
+			string androidRepositoryUrl = ConfigurationManager.AppSettings ["AndroidRepositoryUrl"];
+			if (!string.IsNullOrEmpty (androidRepositoryUrl)) {
+				Utilities.UseTestXamarinAndroidSDKManifest = true;
+				Utilities.TestXamarinAndroidSDKManifestURL = androidRepositoryUrl;
+			}
 			Utilities.InitializeInstaller ();
 			Utilities.AppendMissingPathsToPATH ();
 
