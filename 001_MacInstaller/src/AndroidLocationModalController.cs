@@ -1,7 +1,7 @@
 /*
  * The sheet that the Android SDK item's location button opens on the product selection page. It
  * shows the Android SDK selection interaction of that item inside its placeholder. Done completes
- * the interaction, so the chosen SDK location is the one the item installs into, and raises Done;
+ * the interaction (with the default SDK when none was chosen), so the chosen SDK location is the one the item installs into, and raises Done;
  * Cancel leaves the interaction as it was and raises Cancel. The page dismisses the sheet.
  */
 using System;
@@ -78,6 +78,9 @@ namespace MacInstaller
 		{
 			var interaction = Interaction;
 			if (interaction != null && item != null) {
+				// As on continuing from the page: without a chosen SDK, the default one is taken.
+				if (!interaction.AvailableSdks.Any (sdk => sdk.Selected))
+					interaction.AvailableSdks.First (sdk => sdk.IsDefault).Selected = true;
 				interaction.Proceed = true;
 				item.UserInteractionComplete (interaction);
 				item.CalculateDownloadSize ();
