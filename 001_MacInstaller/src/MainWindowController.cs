@@ -237,6 +237,7 @@ namespace MacInstaller
 			// until EnablePage shows them.
 			DefinePage (new WizardPageNoXCodeController (), isVisible: false);
 			DefinePage (new WizardPageProductSelectionController (), isVisible: false);
+			DefinePage (new WizardPageInteractionsController ());
 			DefinePage (new WizardPageInstallationController ());
 			DefinePage (new WizardPageSummaryController ());
 			DefinePage (new WizardPageErrorController (), isVisible: false);
@@ -758,7 +759,7 @@ namespace MacInstaller
 				
 				// Starting at the first visible page after the anchor, this takes the first page
 				// that is not out of sequence. With the order from Initialize, Introduction (0)
-				// skips hidden 1 and 2 and lands on Installation (3). Index -1 makes JumpToPage do
+				// skips hidden 1 and 2 and lands on Interactions (3). Index -1 makes JumpToPage do
 				// nothing.
 				int index = pages.FindIndex (startIndex, page => {
 					if (page.OutOfSequence)

@@ -1028,7 +1028,7 @@ namespace Xamarin.Web.Installer
                     string path = resourceRelativeUrl;
                     if (path [0] == '/')
                         path = path.Substring (1);
-                    remoteFilePath = "file://localhost/" + path;
+                    remoteFilePath = "file://localhost" + GetOfflineModePathFromUrl ("file:///" + path);
                 } else {
                     remoteFilePath = "https://static.vendor.example/installer_assets/v7-7/" + resourceRelativeUrl;
                 }

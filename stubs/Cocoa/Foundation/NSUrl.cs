@@ -40,7 +40,7 @@ namespace Foundation
 			get {
 				if (uri == null)
 					return null;
-				var p = uri.IsFile ? uri.LocalPath : Uri.UnescapeDataString (uri.AbsolutePath);
+				var p = Uri.UnescapeDataString (uri.AbsolutePath);
 				return p.Length > 1 ? p.TrimEnd ('/') : p;
 			}
 		}

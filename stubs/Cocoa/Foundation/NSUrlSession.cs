@@ -442,7 +442,7 @@ namespace Foundation
 		{
 			if (!request.RequestUri.IsFile)
 				return base.SendAsync (request, cancellationToken);
-			var path = request.RequestUri.LocalPath;
+			var path = Uri.UnescapeDataString (request.RequestUri.AbsolutePath);
 			if (!File.Exists (path))
 				return Task.FromException<HttpResponseMessage> (new HttpRequestException ("The file doesn't exist: " + path, new FileNotFoundException (null, path)));
 			var content = new StreamContent (request.Method == HttpMethod.Head ? Stream.Null : File.OpenRead (path));
