@@ -1,0 +1,137 @@
+// The wizard's side pages as a user reaches them: the program runs as a process (as in WizardTests),
+// with its own MacInstaller.dll.config and, where a page runs `open`, a copy of the macOS tool
+// stand-ins whose `open` also notes its arguments in a file (the command runner keeps its output).
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xamarin.Installer.Common;
+using Xunit;
+
+public class PageTests
+{
+	// Nothing listens there, so the manifest and the Android repository cannot be had.
+	const string Unreachable = "http://127.0.0.1:9/";
+
+	static (string screen, int exitCode, string opened) RunProgram (string commands, bool reachable)
+	{
+		string dir = Path.Combine (Path.GetTempPath (), "page-tests-" + Guid.NewGuid ().ToString ("N"));
+		string store = Path.Combine (dir, "store"), home = Path.Combine (dir, "home"), tools = Path.Combine (dir, "tools");
+		string openLog = Path.Combine (dir, "open.log");
+		Directory.CreateDirectory (home);
+		Directory.CreateDirectory (tools);
+		foreach (string f in Directory.GetFiles (CommonUtilities.FindToolsDirectory ()))
+			File.Copy (f, Path.Combine (tools, Path.GetFileName (f)));
+		string open = Path.Combine (tools, "open");
+		File.WriteAllText (open, File.ReadAllText (open).Replace ("#!/bin/sh\n", $"#!/bin/sh\necho \"$@\" >> '{openLog}'\n"));
+		string baseUrl = Unreachable;
+		if (reachable) {
+			ItemInstallTests.BuildStore (store);
+			baseUrl = new Uri (store + "/").AbsoluteUri;
+		}
+		File.WriteAllText (Path.Combine (AppContext.BaseDirectory, "MacInstaller.dll.config"), $@"<?xml version=""1.0"" encoding=""utf-8""?>
+<configuration><appSettings>
+	<add key=""ManifestUrl"" value=""{baseUrl}InstallationManifest.xml"" />
+	<add key=""AndroidRepositoryUrl"" value=""{baseUrl}android-repository.xml"" />
+</appSettings></configuration>");
+		try {
+			var psi = new ProcessStartInfo ("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+			psi.ArgumentList.Add (Path.Combine (AppContext.BaseDirectory, "MacInstaller.dll"));
+			psi.Environment ["HOME"] = home;
+			psi.Environment ["MACOS_TOOLS_DIR"] = tools;
+			using (var p = Process.Start (psi)) {
+				var error = p.StandardError.ReadToEndAsync ();
+				p.StandardInput.Write (commands);
+				p.StandardInput.Close ();
+				string screen = p.StandardOutput.ReadToEnd ();
+				Assert.True (p.WaitForExit (180000), "the program did not end");
+				return (screen + error.Result, p.ExitCode, File.Exists (openLog) ? File.ReadAllText (openLog) : "");
+			}
+		} finally {
+			Directory.Delete (dir, true);
+		}
+	}
+
+	// A last `wait` for text that never shows: only a program that ended on the click before it
+	// exits with 0 (a failed wait exits with 1).
+	const string EndedByClick = "wait text that never shows on the screen\n";
+
+	[Fact]
+	public void ErrorPage_ShowsTheFailure_OpensTheLog_AndQuitEndsTheProgram ()
+	{
+		var (screen, exitCode, opened) = RunProgram (@"wait Initial task interrupted by exception
+click Open Installation Log
+click Quit
+" + EndedByClick, reachable: false);
+		Assert.Equal (0, exitCode);
+		Assert.Contains ("Something went wrong…", screen);
+		Assert.Contains ("Could not connect to the server.", screen);
+		Assert.Contains ("Exception type: Xamarin.Web.Installer.DownloadException", screen);
+		Assert.Contains ("[ Open Installation Log ]", screen);
+		Assert.Matches (@"-a Console\.app .*/Library/Logs/VisualStudioInstaller/InstallLog\.\d+\.txt", opened);
+	}
+
+	[Fact]
+	public void ManualInstructions_OpenTheInstructionsWindow ()
+	{
+		// The buttons show once the failed download is posted, before the error page takes over;
+		// the second click comes right after Done, so the window shows twice.
+		var (screen, exitCode, opened) = RunProgram (@"wait Manual Instructions
+click Manual Instructions
+click Done
+click Manual Instructions
+wait Manual Installation Instructions
+click Open Log
+click Done
+wait Initial task interrupted by exception
+quit
+", reachable: false);
+		Assert.Equal (0, exitCode);
+		// Each click brings the window up again.
+		Assert.Equal (2, Regex.Matches (screen, @"> click Manual Instructions\n-+\n== Visual Studio for Mac - Manual Installation Instructions ==\n").Count);
+		Assert.Contains ("Please follow the steps outlined below in order to install the missing software.", screen);
+		// The web view's text: the Android SDK could not be detected, so the page says no steps can be made.
+		Assert.Contains ("manual installation instructions cannot be generated at this point", screen);
+		Assert.Contains ("-a Console.app", opened);
+	}
+
+	[Fact]
+	public void NoXcodePage_GetXcodeOpensTheXcodeLink ()
+	{
+		Assert.False (Directory.Exists ("/Applications/Xcode.app"), "the page shows only without Xcode");
+		var (screen, exitCode, _) = RunProgram (@"wait Thank you for downloading
+click Continue
+wait Some features require Xcode
+click Get Xcode
+wait What would you like to install?
+quit
+", reachable: true);
+		Assert.Equal (0, exitCode);
+		Assert.Contains ("[ Get Xcode ]", screen);
+		Assert.Contains ("Features like iOS apps and version control require Xcode developer software from Apple®.", screen);
+		Assert.Contains ("opened: macappstore://itunes.apple.com/us/app/xcode/id497799835", screen);
+	}
+
+	[Fact]
+	public void ProductDetails_ShowWhatTheirModelFillsIn ()
+	{
+		var (screen, exitCode, _) = RunProgram (@"wait Thank you for downloading
+click Continue
+wait Some features require Xcode
+click Continue
+wait What would you like to install?
+click .NET Core + ASP.NET Core
+quit
+", reachable: true);
+		Assert.Equal (0, exitCode);
+		// The IDE, selected first: description, additional info and license note.
+		Assert.Contains ("Visual Studio for Mac is a full featured IDE, natively designed", screen);
+		Assert.Contains ("Includes game development with Unity and deployment", screen);
+		Assert.Contains ("3rd Party Notices", screen);
+		// .NET Core's row can be clicked only while it still needs installing (the folders are shared).
+		if (!screen.Contains ("click: \".NET Core + ASP.NET Core\" is disabled")) {
+			Assert.Contains (".NET Core is a high-performance, cross-platform .NET implementation", screen);
+			Assert.Contains (".NET Core 2 requires macOS 10.12 (Sierra) or later", screen);
+		}
+	}
+}
