@@ -1,11 +1,8 @@
-// The wizard's side pages as a user reaches them: the program runs as a process (as in WizardTests),
-// with its own MacInstaller.dll.config and, where a page runs `open`, a copy of the macOS tool
-// stand-ins whose `open` also notes its arguments in a file (the command runner keeps its output).
+// The wizard's side pages as a user reaches them: the program runs as a process through
+// WizardTests.RunProgram, with the store reachable or not.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
-using Xamarin.Installer.Common;
 using Xunit;
 
 public class PageTests
@@ -15,41 +12,8 @@ public class PageTests
 
 	static (string screen, int exitCode, string opened) RunProgram (string commands, bool reachable)
 	{
-		string dir = Path.Combine (Path.GetTempPath (), "page-tests-" + Guid.NewGuid ().ToString ("N"));
-		string store = Path.Combine (dir, "store"), home = Path.Combine (dir, "home"), tools = Path.Combine (dir, "tools");
-		string openLog = Path.Combine (dir, "open.log");
-		Directory.CreateDirectory (home);
-		Directory.CreateDirectory (tools);
-		foreach (string f in Directory.GetFiles (CommonUtilities.FindToolsDirectory ()))
-			File.Copy (f, Path.Combine (tools, Path.GetFileName (f)));
-		string open = Path.Combine (tools, "open");
-		File.WriteAllText (open, File.ReadAllText (open).Replace ("#!/bin/sh\n", $"#!/bin/sh\necho \"$@\" >> '{openLog}'\n"));
-		string baseUrl = Unreachable;
-		if (reachable) {
-			ItemInstallTests.BuildStore (store);
-			baseUrl = new Uri (store + "/").AbsoluteUri;
-		}
-		File.WriteAllText (Path.Combine (AppContext.BaseDirectory, "MacInstaller.dll.config"), $@"<?xml version=""1.0"" encoding=""utf-8""?>
-<configuration><appSettings>
-	<add key=""ManifestUrl"" value=""{baseUrl}InstallationManifest.xml"" />
-	<add key=""AndroidRepositoryUrl"" value=""{baseUrl}android-repository.xml"" />
-</appSettings></configuration>");
-		try {
-			var psi = new ProcessStartInfo ("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-			psi.ArgumentList.Add (Path.Combine (AppContext.BaseDirectory, "MacInstaller.dll"));
-			psi.Environment ["HOME"] = home;
-			psi.Environment ["MACOS_TOOLS_DIR"] = tools;
-			using (var p = Process.Start (psi)) {
-				var error = p.StandardError.ReadToEndAsync ();
-				p.StandardInput.Write (commands);
-				p.StandardInput.Close ();
-				string screen = p.StandardOutput.ReadToEnd ();
-				Assert.True (p.WaitForExit (180000), "the program did not end");
-				return (screen + error.Result, p.ExitCode, File.Exists (openLog) ? File.ReadAllText (openLog) : "");
-			}
-		} finally {
-			Directory.Delete (dir, true);
-		}
+		var (screen, exitCode, _, opened) = WizardTests.RunProgram (commands, reachable ? null : _ => WizardTests.OnlineSettings (Unreachable), buildStore: reachable);
+		return (screen, exitCode, opened);
 	}
 
 	// A last `wait` for text that never shows: only a program that ended on the click before it
@@ -115,12 +79,7 @@ quit
 	[Fact]
 	public void ProductDetails_ShowWhatTheirModelFillsIn ()
 	{
-		var (screen, exitCode, _) = RunProgram (@"wait Thank you for downloading
-click Continue
-wait Some features require Xcode
-click Continue
-wait What would you like to install?
-click .NET Core + ASP.NET Core
+		var (screen, exitCode, _) = RunProgram (WizardTests.ToProductSelection + @"click .NET Core + ASP.NET Core
 quit
 ", reachable: true);
 		Assert.Equal (0, exitCode);
