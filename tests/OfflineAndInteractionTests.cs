@@ -28,20 +28,8 @@ public class OfflineAndInteractionTests
 	public void Interactions_TheChosenAndroidSdkLocationIsInstalledInto ()
 	{
 		// The Android platform not installed yet (other tests may have installed it into the shared folders).
-		foreach (string installed in new [] { "/Developer/MonoAndroid", "/Library/Frameworks/Xamarin.Android.framework" })
-			if (Directory.Exists (installed))
-				Directory.Delete (installed, true);
-		var (screen, exitCode, home) = RunOffline (WizardTests.ToProductSelection + @"click Android + Xamarin.Forms
-click iOS + Xamarin.Forms
-click iOS + Xamarin.Forms
-click Android + Xamarin.Forms
-click Android SDK Location...
-wait Change
-click Done
-click Install
-wait Please configure the installation
-click Continue
-wait Installation successful
+		WizardTests.Uninstall ("/Developer/MonoAndroid", "/Library/Frameworks/Xamarin.Android.framework");
+		var (screen, exitCode, home) = RunOffline (WizardTests.ToInstallation + @"wait Installation successful
 quit
 ");
 		Assert.True (exitCode == 0, screen.Substring (Math.Max (0, screen.Length - 3000)));

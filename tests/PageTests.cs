@@ -93,4 +93,50 @@ quit
 			Assert.Contains (".NET Core 2 requires macOS 10.12 (Sierra) or later", screen);
 		}
 	}
+
+	// The IDE's disk image, which every installation downloads and installs first.
+	const string IdeImage = "ide-8.10.1.2.dmg";
+
+	static void UninstallIdeAndAndroid () => WizardTests.Uninstall ("/Applications/Visual Studio.app", "/Developer/MonoAndroid", "/Library/Frameworks/Xamarin.Android.framework");
+
+	[Fact]
+	public void InstallationRetry_DownloadsWhatFailedAndFinishesTheInstallation ()
+	{
+		UninstallIdeAndAndroid ();
+		var (screen, exitCode, _, _) = WizardTests.RunProgram (WizardTests.ToInstallation + @"wait Could not download IDE
+click Details…
+wait The file doesn't exist.
+click Back
+wait Could not download IDE
+",
+			changeStore: store => File.Move (Path.Combine (store, IdeImage), Path.Combine (store, "..", IdeImage)),
+			then: ("Could not download IDE", store => File.Move (Path.Combine (store, "..", IdeImage), Path.Combine (store, IdeImage)), @"click Retry
+wait Installation successful
+quit
+"));
+		Assert.True (exitCode == 0, screen.Substring (Math.Max (0, screen.Length - 3000)));
+		// Details… showed the download error's page; Back returned to the installation's Retry.
+		Assert.Contains ("Failed to download IDE from", screen);
+		Assert.Contains ("Exception type: Xamarin.Web.Installer.DownloadException", screen);
+		Assert.True (Directory.Exists ("/Applications/Visual Studio.app"));
+	}
+
+	[Fact]
+	public void InstallationFailure_DetailsShowTheFailure_AndOpenTheLog ()
+	{
+		UninstallIdeAndAndroid ();
+		var (screen, exitCode, _, opened) = WizardTests.RunProgram (WizardTests.ToInstallation + @"wait Installation failed.
+click Details…
+wait Open Installation Log
+click Open Installation Log
+click Back
+wait Installation failed.
+quit
+", changeStore: store => File.WriteAllText (Path.Combine (store, IdeImage), "not a disk image"));
+		Assert.True (exitCode == 0, screen.Substring (Math.Max (0, screen.Length - 3000)));
+		Assert.Contains ("IDE installation failed with more than one exception (Attempt #3)", screen);
+		Assert.Contains ("Failed to attach DMG image", screen);
+		Assert.Contains ("-a Console.app", opened);
+		Assert.False (Directory.Exists ("/Applications/Visual Studio.app"));
+	}
 }

@@ -6,6 +6,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
 using Xamarin.Installer.Common;
 using Xunit;
 
@@ -18,18 +20,42 @@ click Continue
 wait What would you like to install?
 ";
 
+	// On to the installation: the Android row unticked and ticked again so that its details offer
+	// the SDK location sheet, whose Done takes the default SDK; then the interactions page.
+	internal const string ToInstallation = ToProductSelection + @"click Android + Xamarin.Forms
+click Android + Xamarin.Forms
+click Android SDK Location...
+wait Change
+click Done
+click Install
+wait Please configure the installation
+click Continue
+";
+
+	// Installed software that other tests may have left in the shared macOS folders.
+	internal static void Uninstall (params string [] paths)
+	{
+		foreach (string installed in paths)
+			if (Directory.Exists (installed))
+				Directory.Delete (installed, true);
+	}
+
 	// The settings the store's address gives (its folder as a file URL, ending in a slash).
 	internal static string OnlineSettings (string storeUrl) => $@"
 	<add key=""ManifestUrl"" value=""{storeUrl}InstallationManifest.xml"" />
 	<add key=""AndroidRepositoryUrl"" value=""{storeUrl}android-repository.xml"" />";
 
-	internal static (string screen, int exitCode, string home, string opened) RunProgram (string commands, Func<string, string> settings = null, bool buildStore = true)
+	// changeStore runs on the store folder before the start; then, once the screen shows its text,
+	// runs on the store folder while the program waits for its commands.
+	internal static (string screen, int exitCode, string home, string opened) RunProgram (string commands, Func<string, string> settings = null, bool buildStore = true,
+		Action<string> changeStore = null, (string shows, Action<string> change, string commands) then = default)
 	{
 		string dir = Path.Combine (Path.GetTempPath (), "wizard-tests-" + Guid.NewGuid ().ToString ("N"));
 		string store = Path.Combine (dir, "store"), home = Path.Combine (dir, "home"), app = Path.Combine (dir, "app"), tools = Path.Combine (dir, "tools");
 		string openLog = Path.Combine (dir, "open.log");
 		if (buildStore)
 			ItemInstallTests.BuildStore (store);
+		changeStore?.Invoke (store);
 		Directory.CreateDirectory (home);
 		Directory.CreateDirectory (tools);
 		foreach (string f in Directory.GetFiles (CommonUtilities.FindToolsDirectory ()))
@@ -48,12 +74,29 @@ wait What would you like to install?
 		psi.ArgumentList.Add (Path.Combine (app, "MacInstaller.dll"));
 		psi.Environment ["HOME"] = home;
 		psi.Environment ["MACOS_TOOLS_DIR"] = tools;
-		using (var p = Process.Start (psi)) {
+		var screen = new StringBuilder ();
+		var shown = new ManualResetEventSlim ();
+		using (var p = new Process { StartInfo = psi }) {
+			p.OutputDataReceived += (o, e) => {
+				lock (screen)
+					screen.AppendLine (e.Data);
+				// A line of the screen, not the echo of the `wait` for it.
+				if (then.shows != null && e.Data != null && !e.Data.StartsWith ("> ") && e.Data.Contains (then.shows))
+					shown.Set ();
+			};
+			p.Start ();
+			p.BeginOutputReadLine ();
 			var error = p.StandardError.ReadToEndAsync ();
 			p.StandardInput.Write (commands);
+			if (then.change != null) {
+				p.StandardInput.Flush ();
+				shown.Wait (TimeSpan.FromMinutes (3));
+				then.change (store);
+				p.StandardInput.Write (then.commands);
+			}
 			p.StandardInput.Close ();
-			string screen = p.StandardOutput.ReadToEnd ();
 			Assert.True (p.WaitForExit (240000), "the program did not end");
+			p.WaitForExit ();
 			return (screen + error.Result, p.ExitCode, home, File.Exists (openLog) ? File.ReadAllText (openLog) : "");
 		}
 	}
