@@ -36,4 +36,31 @@ quit
 		Assert.Contains ("Size to download:", screen);
 		Assert.True (File.Exists (Path.Combine (home, "Library", "Android", "sdk", "platform-tools", "source.properties")), screen);
 	}
+
+	[Fact]
+	public void Interactions_ANewFolderIsTakenAndAFolderOfOtherFilesIsNot ()
+	{
+		WizardTests.Uninstall ("/Developer/MonoAndroid", "/Library/Frameworks/Xamarin.Android.framework");
+		string dir = Path.Combine (Path.GetTempPath (), "sdk-choice-" + Guid.NewGuid ().ToString ("N"));
+		string others = Path.Combine (dir, "documents"), newSdk = Path.Combine (dir, "new-sdk");
+		Directory.CreateDirectory (others);
+		File.WriteAllText (Path.Combine (others, "notes.txt"), "not an SDK");
+		try {
+			// The sheet's Change... opens the folder panel; the second choice does not exist yet.
+			var (screen, exitCode, home) = RunOffline (WizardTests.ToInstallation.Replace ("wait Change\n", $@"wait Change
+click Change...
+set path {others}
+click Open
+click Change...
+set path {newSdk}
+click Open
+") + "wait Installation successful\nquit\n");
+			Assert.True (exitCode == 0, screen.Substring (Math.Max (0, screen.Length - 3000)));
+			Assert.True (File.Exists (Path.Combine (newSdk, "platform-tools", "source.properties")));
+			Assert.Equal (new [] { Path.Combine (others, "notes.txt") }, Directory.GetFileSystemEntries (others));
+			Assert.False (Directory.Exists (Path.Combine (home, "Library", "Android", "sdk")));
+		} finally {
+			Directory.Delete (dir, true);
+		}
+	}
 }

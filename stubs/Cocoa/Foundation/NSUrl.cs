@@ -15,12 +15,12 @@ namespace Foundation
 			Uri.TryCreate (urlString, UriKind.Absolute, out uri);
 		}
 
-		// A file URL for a local path.
+		// A file URL for a local path (relative to the current folder, as an empty one is).
 		public NSUrl (string path, bool isDir) : this (FileUri (path, isDir)) { }
 
 		static string FileUri (string path, bool isDir)
 		{
-			path = System.IO.Path.GetFullPath (path);
+			path = System.IO.Path.GetFullPath (path.Length == 0 ? "." : path);
 			if (isDir && !path.EndsWith ("/", StringComparison.Ordinal))
 				path += "/";
 			return new Uri (path).AbsoluteUri;

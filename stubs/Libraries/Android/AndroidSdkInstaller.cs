@@ -261,7 +261,7 @@ namespace Xamarin.Installer.AndroidSDK
 
 		/// <summary>
 		/// Looks for SDKs in the given folders (and, with <paramref name="includeStandardLocations"/>, where
-		/// Discover () looks); FindInstance then answers for the folders that hold packages.
+		/// Discover () looks); FindInstance then answers for the folders that hold packages or are empty.
 		/// </summary>
 		public void Discover (string sdkVersion, IList<string> paths, IHelpers helpers, bool includeStandardLocations)
 		{
@@ -270,7 +270,8 @@ namespace Xamarin.Installer.AndroidSDK
 			LoadRepository ();
 			foreach (string path in paths.Select (NormalizePath).Where (p => p != null)) {
 				Dictionary<string, JavaProperties> installed = ScanInstalled (path);
-				if (installed.Count == 0) {
+				// An empty folder is a new SDK location; one holding other things is no SDK.
+				if (installed.Count == 0 && (!Directory.Exists (path) || Directory.EnumerateFileSystemEntries (path).Any ())) {
 					Logger.Log ("No Android SDK packages in '{0}'", path);
 					continue;
 				}
