@@ -139,4 +139,19 @@ quit
 		Assert.Contains ("-a Console.app", opened);
 		Assert.False (Directory.Exists ("/Applications/Visual Studio.app"));
 	}
+
+	[Fact]
+	public void InstallationSlides_ShowTheIdeAndOpenItsLink ()
+	{
+		UninstallIdeAndAndroid ();
+		var (screen, exitCode, _, _) = WizardTests.RunProgram (WizardTests.ToInstallation + @"wait Tour of the IDE
+click Tour of the IDE
+wait Installation successful
+quit
+");
+		Assert.True (exitCode == 0, screen.Substring (Math.Max (0, screen.Length - 3000)));
+		Assert.Contains ("Find tutorials, samples, and documentation", screen);
+		// A click anywhere on the slide opens its link.
+		Assert.Contains ("opened: https://go.microsoft.com/fwlink?linkid=856590", screen);
+	}
 }
