@@ -363,7 +363,8 @@ public class ItemInstallTests : IDisposable
 		}
 	}
 
-	static void Remove (params string [] paths)
+	// Removes installed software from the shared macOS folders (a link itself, not what it points to).
+	internal static void Remove (params string [] paths)
 	{
 		foreach (string path in paths) {
 			if (Directory.Exists (path) && new DirectoryInfo (path).LinkTarget == null)

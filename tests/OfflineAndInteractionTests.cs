@@ -28,7 +28,7 @@ public class OfflineAndInteractionTests
 	public void Interactions_TheChosenAndroidSdkLocationIsInstalledInto ()
 	{
 		// The Android platform not installed yet (other tests may have installed it into the shared folders).
-		WizardTests.Uninstall ("/Developer/MonoAndroid", "/Library/Frameworks/Xamarin.Android.framework");
+		ItemInstallTests.Remove ("/Developer/MonoAndroid", "/Library/Frameworks/Xamarin.Android.framework");
 		var (screen, exitCode, home) = RunOffline (WizardTests.ToInstallation + @"wait Installation successful
 quit
 ");
@@ -40,7 +40,7 @@ quit
 	[Fact]
 	public void Interactions_ANewFolderIsTakenAndAFolderOfOtherFilesIsNot ()
 	{
-		WizardTests.Uninstall ("/Developer/MonoAndroid", "/Library/Frameworks/Xamarin.Android.framework");
+		ItemInstallTests.Remove ("/Developer/MonoAndroid", "/Library/Frameworks/Xamarin.Android.framework");
 		string dir = Path.Combine (Path.GetTempPath (), "sdk-choice-" + Guid.NewGuid ().ToString ("N"));
 		string others = Path.Combine (dir, "documents"), newSdk = Path.Combine (dir, "new-sdk");
 		Directory.CreateDirectory (others);

@@ -97,7 +97,7 @@ quit
 	// The IDE's disk image, which every installation downloads and installs first.
 	const string IdeImage = "ide-8.10.1.2.dmg";
 
-	static void UninstallIdeAndAndroid () => WizardTests.Uninstall ("/Applications/Visual Studio.app", "/Developer/MonoAndroid", "/Library/Frameworks/Xamarin.Android.framework");
+	static void UninstallIdeAndAndroid () => ItemInstallTests.Remove ("/Applications/Visual Studio.app", "/Developer/MonoAndroid", "/Library/Frameworks/Xamarin.Android.framework");
 
 	[Fact]
 	public void InstallationRetry_DownloadsWhatFailedAndFinishesTheInstallation ()

@@ -32,14 +32,6 @@ wait Please configure the installation
 click Continue
 ";
 
-	// Installed software that other tests may have left in the shared macOS folders.
-	internal static void Uninstall (params string [] paths)
-	{
-		foreach (string installed in paths)
-			if (Directory.Exists (installed))
-				Directory.Delete (installed, true);
-	}
-
 	// The settings the store's address gives (its folder as a file URL, ending in a slash).
 	internal static string OnlineSettings (string storeUrl) => $@"
 	<add key=""ManifestUrl"" value=""{storeUrl}InstallationManifest.xml"" />

@@ -11,6 +11,9 @@ namespace AppKit
 	// and lines starting with # are skipped. End of input ends the program once pending work is done.
 	static class CommandReader
 	{
+		// How long `wait <text>` waits before the program ends with exit code 1.
+		static readonly TimeSpan WaitTimeout = TimeSpan.FromSeconds (60);
+
 		internal static void Start (TextReader reader)
 		{
 			if (reader == null)
@@ -32,8 +35,8 @@ namespace AppKit
 				switch (verb) {
 				case "wait":
 					MainLoop.Post (() => TextScreen.Print ("> " + command));
-					if (!TextScreen.WaitFor (arg, NSApplication.WaitTimeout)) {
-						TextScreen.Print ($"wait: \"{arg}\" did not appear on the screen within {NSApplication.WaitTimeout.TotalSeconds} s; quitting.");
+					if (!TextScreen.WaitFor (arg, WaitTimeout)) {
+						TextScreen.Print ($"wait: \"{arg}\" did not appear on the screen within {WaitTimeout.TotalSeconds} s; quitting.");
 						Environment.ExitCode = 1;
 						MainLoop.Post (() => NSApplication.SharedApplication.Exit ());
 						return;

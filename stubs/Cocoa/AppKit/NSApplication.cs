@@ -1,7 +1,6 @@
 // Stand-in of the macOS AppKit framework (plain replacement, renders nothing): the application, its main loop, windows, modal sessions and termination.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using Foundation;
 
 namespace AppKit
@@ -56,12 +55,6 @@ namespace AppKit
 
 		public static NSApplication SharedApplication => shared ??= new NSApplication ();
 
-		// Where typed commands come from (one per line: click, set, wait, quit); Console.In unless replaced before Main.
-		public static TextReader Commands { get; set; } = Console.In;
-
-		// How long `wait <text>` waits before the program ends with exit code 1.
-		public static TimeSpan WaitTimeout { get; set; } = TimeSpan.FromSeconds (60);
-
 		public NSApplicationDelegate Delegate { get; set; }
 
 		public NSWindow KeyWindow => windows.Count > 0 ? windows [windows.Count - 1] : null;
@@ -87,13 +80,12 @@ namespace AppKit
 
 		public static void Main (string [] args)
 		{
-			MainLoop.Restart ();
+			MainLoop.Attach ();
 			var app = SharedApplication;
-			app.terminated = false;
 			MainLoop.AfterAction = TextScreen.Update;
 			app.Delegate?.DidFinishLaunching (new NSNotification ("NSApplicationDidFinishLaunchingNotification", app));
 			TextScreen.Update ();
-			CommandReader.Start (Commands);
+			CommandReader.Start (Console.In);
 			MainLoop.Run ();
 			TextScreen.Update ();
 		}

@@ -1,6 +1,7 @@
 // Stand-in of the macOS AppKit framework (plain replacement, renders nothing): boxes, scroll views and stack views (containers of other views).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using CoreGraphics;
 using Foundation;
 
@@ -134,18 +135,8 @@ namespace AppKit
 
 		public void UpdateConstraintsForSubtreeIfNeeded () { }
 
-		internal override IEnumerable<NSView> ScreenChildren {
-			get {
-				var views = new List<NSView> (Subviews);
-				int Rank (NSView v) => gravities.TryGetValue (v, out var g) ? (int) g : (int) NSStackViewGravity.Top;
-				// A stable sort: views of one gravity keep the order they were added in.
-				var ordered = new List<(NSView view, int rank, int index)> ();
-				for (int i = 0; i < views.Count; i++)
-					ordered.Add ((views [i], Rank (views [i]), i));
-				ordered.Sort ((a, b) => a.rank != b.rank ? a.rank.CompareTo (b.rank) : a.index.CompareTo (b.index));
-				foreach (var item in ordered)
-					yield return item.view;
-			}
-		}
+		// OrderBy is a stable sort: views of one gravity keep the order they were added in.
+		internal override IEnumerable<NSView> ScreenChildren =>
+			Subviews.OrderBy (v => gravities.TryGetValue (v, out var g) ? g : NSStackViewGravity.Top);
 	}
 }

@@ -93,8 +93,7 @@ namespace AppKit
 		// Sizes the frame to the text in the control's font (0.6 em per character, 1.2 em per line).
 		public virtual void SizeToFit ()
 		{
-			var size = new NSString (CellTitle ?? "").StringSize (NSDictionary.FromObjectAndKey (Font, NSStringAttributeKey.Font));
-			SetFrameSize (size);
+			SetFrameSize (FittingSize);
 		}
 
 		public override CGSize FittingSize => new NSString (CellTitle ?? "").StringSize (NSDictionary.FromObjectAndKey (Font, NSStringAttributeKey.Font));

@@ -9,9 +9,9 @@ namespace AppKit
 {
 	// After each main-loop action that changed something, the screen is rendered; a screen that
 	// differs from the last printed one is printed after a separator line.
-	public static class TextScreen
+	static class TextScreen
 	{
-		public const string Separator = "------------------------------------------------------------";
+		const string Separator = "------------------------------------------------------------";
 
 		static readonly object gate = new object ();
 		static readonly List<string> opened = new List<string> ();
@@ -19,11 +19,11 @@ namespace AppKit
 		static volatile bool dirty = true;
 		static string printed;
 
-		// Where screens and messages are written; Console.Out unless replaced.
-		public static TextWriter Output { get; set; } = Console.Out;
+		// Screens and messages are written to standard output.
+		static TextWriter Output => Console.Out;
 
 		// The text of the screen as last rendered.
-		public static string Current { get; private set; } = "";
+		static string current = "";
 
 		// Marks the screen for a redraw after the running main-loop action (waking the loop when called from another thread).
 		internal static void Invalidate ()
@@ -51,7 +51,7 @@ namespace AppKit
 			dirty = false;
 			var text = Render ();
 			lock (gate) {
-				Current = text;
+				current = text;
 				if (text != printed && (printed != null || text.Length > 0)) {
 					if (printed != null)
 						Output.WriteLine (Separator);
@@ -86,7 +86,7 @@ namespace AppKit
 			using (var seen = new ManualResetEventSlim ()) {
 				var waiter = (text, seen);
 				lock (gate) {
-					if (Current.Contains (text))
+					if (current.Contains (text))
 						return true;
 					waiters.Add (waiter);
 				}

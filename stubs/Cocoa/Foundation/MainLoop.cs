@@ -30,17 +30,6 @@ namespace Foundation
 				SynchronizationContext.SetSynchronizationContext (new Context ());
 		}
 
-		// Makes the calling thread the main thread of a new run; work left from an ended run is dropped.
-		internal static void Restart ()
-		{
-			if (stopAll)
-				while (queue.TryTake (out _)) { }
-			mainThread = Thread.CurrentThread;
-			stopAll = false;
-			stopDepth = int.MaxValue;
-			SynchronizationContext.SetSynchronizationContext (new Context ());
-		}
-
 		public static void Post (Action action) => queue.Add (action);
 
 		public static void Invoke (Action action)

@@ -242,12 +242,9 @@ namespace Xamarin.Installer.AndroidSDK
 			foreach (string path in candidates.Where (p => p != null).Distinct (StringComparer.Ordinal)) {
 				if (path == standard)
 					continue;
-				Dictionary<string, JavaProperties> installed = ScanInstalled (path);
-				if (installed.Count == 0) {
-					Logger.Log ("No Android SDK packages in '{0}'", path);
-					continue;
-				}
-				instances.Add (CreateInstance (path, installed));
+				AndroidSdkInstance instance = InstanceAt (path, emptyIsNew: false);
+				if (instance != null)
+					instances.Add (instance);
 			}
 			AndroidSdkInstance official = CreateInstance (standard, ScanInstalled (standard));
 			official.IsOfficial = true;
@@ -269,14 +266,21 @@ namespace Xamarin.Installer.AndroidSDK
 				Discover ();
 			LoadRepository ();
 			foreach (string path in paths.Select (NormalizePath).Where (p => p != null)) {
-				Dictionary<string, JavaProperties> installed = ScanInstalled (path);
-				// An empty folder is a new SDK location; one holding other things is no SDK.
-				if (installed.Count == 0 && (!Directory.Exists (path) || Directory.EnumerateFileSystemEntries (path).Any ())) {
-					Logger.Log ("No Android SDK packages in '{0}'", path);
-					continue;
-				}
-				foundInstances [path] = CreateInstance (path, installed);
+				AndroidSdkInstance instance = InstanceAt (path, emptyIsNew: true);
+				if (instance != null)
+					foundInstances [path] = instance;
 			}
+		}
+
+		// The SDK in a folder that holds packages (or, with emptyIsNew, an empty folder: a new SDK location); else null.
+		AndroidSdkInstance InstanceAt (string path, bool emptyIsNew)
+		{
+			Dictionary<string, JavaProperties> installed = ScanInstalled (path);
+			if (installed.Count == 0 && !(emptyIsNew && Directory.Exists (path) && !Directory.EnumerateFileSystemEntries (path).Any ())) {
+				Logger.Log ("No Android SDK packages in '{0}'", path);
+				return null;
+			}
+			return CreateInstance (path, installed);
 		}
 
 		readonly Dictionary<string, AndroidSdkInstance> foundInstances = new Dictionary<string, AndroidSdkInstance> (StringComparer.Ordinal);
