@@ -106,6 +106,7 @@ public class ItemInstallTests : IDisposable
 		new object [] { "XAndroid", typeof (MonoAndroidSdkSoftwareItem), "11.3.0.4", new [] { "/Developer/MonoAndroid", "/Library/Frameworks/Xamarin.Android.framework", "/Library/Frameworks/Mono.framework/External/xbuild/Xamarin/Android" } },
 		new object [] { "XProfiler", typeof (ProfilerSoftwareItem), "1.6.12.29", new [] { "/Applications/Xamarin Profiler.app" } },
 		new object [] { "XWorkbooks", typeof (WorkbooksSoftwareItem), "1.5.0", new [] { "/Applications/Xamarin Workbooks.app" } },
+		new object [] { "XInspector", typeof (InspectorSoftwareItem), "1.5.0", new [] { "/Applications/Xamarin Workbooks.app", "/Library/Xamarin/Inspector" } },
 		new object [] { "VisualStudioMac", typeof (VisualStudioMacSoftwareItem), "8.10.1.2", new [] { "/Applications/Visual Studio.app" } },
 		new object [] { "DotNetCore20", typeof (DotnetCore20), "3.1.16", new [] { DotnetRoot + "/shared/Microsoft.NETCore.App/3.1.16", DotnetRoot + "/sdk/3.1.410", DotnetRoot + "/dotnet" } },
 	};
@@ -137,47 +138,21 @@ public class ItemInstallTests : IDisposable
 		}
 	}
 
-	// Items the manifest names but the installer has no own class for (the inspector, the first-run content)
-	// are generic items: their package is installed all the same, and a generic item always asks for an install.
-	[Theory]
-	[InlineData ("XInspector", "/Library/Xamarin/Inspector", "inspector", "local.stub.inspector")]
-	[InlineData ("FirstRunContent", "/Library/Xamarin/FirstRunContent", "index.html", "local.stub.first-run-content")]
-	public void GenericItem_InstallsItsPackage (string genericName, string folder, string file, string receipt)
-	{
-		RequireMacFolders (folder);
-		Remove (folder);
-		try {
-			ISoftwareItem item = Item (genericName);
-			Assert.IsType<GenericSoftwareItem> (item);
-
-			DownloadAndInstall (item);
-
-			Assert.True (File.Exists (Path.Combine (folder, file)));
-			Assert.Contains (receipt, CommonUtilities.RunCommand ("/usr/sbin/pkgutil", out int exitCode, "--pkgs").Split ('\n'));
-			Assert.True (Fresh (item).NeedsUpdate ());
-		} finally {
-			Remove (folder);
-		}
-	}
-
 	// The first-run content item reads the content's updateinfo from Utilities.FirstRunContentLocation.
 	[Fact]
-	public void FirstRunContent_InstalledContentIsDetectedByTheFirstRunContentItem ()
+	public void FirstRunContent_IsInstalledAndDetectedByItsItem ()
 	{
 		string folder = Utilities.FirstRunContentLocation;
 		RequireMacFolders (folder);
 		Remove (folder);
 		try {
-			ISoftwareItem generic = Item ("FirstRunContent");
-			var content = new FirstRunContentSoftwareItem ();
-			content.Init (generic.Info);
-			Assert.True (content.NeedsUpdate ());
+			ISoftwareItem item = Item ("FirstRunContent");
+			Assert.IsType<FirstRunContentSoftwareItem> (item);
+			Assert.True (item.NeedsUpdate ());
 
-			DownloadAndInstall (generic);
+			DownloadAndInstall (item);
 
-			content = new FirstRunContentSoftwareItem ();
-			content.Init (generic.Info);
-			Assert.False (content.NeedsUpdate ());
+			Assert.False (Fresh (item).NeedsUpdate ());
 		} finally {
 			Remove (folder);
 		}

@@ -141,17 +141,21 @@ quit
 	}
 
 	[Fact]
-	public void InstallationSlides_ShowTheIdeAndOpenItsLink ()
+	public void InstallationSlides_ShowTheIdeAndOpenItsLink_AndTheSummaryLaunchesIt ()
 	{
 		UninstallIdeAndAndroid ();
-		var (screen, exitCode, _, _) = WizardTests.RunProgram (WizardTests.ToInstallation + @"wait Tour of the IDE
+		// No screen shows the last text: its wait holds the input open until the launch ends the program
+		// (else the wait's time-out ends it with 1).
+		var (screen, exitCode, _, opened) = WizardTests.RunProgram (WizardTests.ToInstallation + @"wait Tour of the IDE
 click Tour of the IDE
 wait Installation successful
-quit
+click Start Visual Studio for Mac
+wait Visual Studio for Mac has started
 ");
 		Assert.True (exitCode == 0, screen.Substring (Math.Max (0, screen.Length - 3000)));
 		Assert.Contains ("Find tutorials, samples, and documentation", screen);
 		// A click anywhere on the slide opens its link.
 		Assert.Contains ("opened: https://go.microsoft.com/fwlink?linkid=856590", screen);
+		Assert.Contains ("-F /Applications/Visual Studio.app", opened);
 	}
 }

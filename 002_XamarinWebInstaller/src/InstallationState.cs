@@ -234,6 +234,8 @@ namespace Xamarin.Web.Installer
 				{ "HAXM", typeof (HAXMSoftwareItem) },
 				{ "XProfiler", typeof (ProfilerSoftwareItem) },
 				{ "XWorkbooks", typeof (WorkbooksSoftwareItem) },
+				{ "XInspector", typeof (InspectorSoftwareItem) },
+				{ "FirstRunContent", typeof (FirstRunContentSoftwareItem) },
 			};
 
 			// Platform code adds entries to the same table before any manifest is parsed.
