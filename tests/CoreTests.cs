@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 using System.Xml;
 
 using Xamarin.Web.Installer;
+using Xamarin.Web.Installer.Reporting;
 using Xunit;
 
 public class CoreTests : IDisposable
@@ -115,8 +116,9 @@ public class CoreTests : IDisposable
 		Assert.Equal (-1, download);
 	}
 
-	// 2a. Size by HEAD, then a download into the cache; a second request for the same file is served
-	// from the cache while the size on the server matches, and downloaded again when it differs.
+	// 2a. Size by HEAD, then a download into the cache, both with the item's cookies; a second request for
+	// the same file is served from the cache while the size on the server matches, and downloaded again
+	// when it differs.
 	[Theory]
 	[InlineData (false, 1)]
 	[InlineData (true, 2)]
@@ -128,12 +130,14 @@ public class CoreTests : IDisposable
 		var cache = Path.Combine (dir, "cache");
 		var ds = new DownloadService (cache, new FileSystem ());
 		var uri = new Uri (server.BaseUrl + "tool.pkg");
+		var cookies = new [] { new WebNameValueItem { Name = "a", Value = "1" }, new WebNameValueItem { Name = "b", Value = "2" } };
 
-		Assert.Equal ((ulong) first.Length, ds.GetDownloadSize (uri));
+		Assert.Equal ((ulong) first.Length, ds.GetDownloadSize (uri, cookies));
 		Assert.Equal (1, server.Count ("HEAD", "/tool.pkg"));
 		Assert.Equal (0, server.Count ("GET", "/tool.pkg"));
 
-		FileInfo fi = ds.DownloadFile (uri);
+		FileInfo fi = ds.DownloadFile (uri, cookies);
+		Assert.Equal (new [] { "a=1; b=2" }, server.Cookies.Distinct ());
 		Assert.Equal (Path.Combine (cache, "tool.pkg"), fi.FullName);
 		Assert.Equal (first, File.ReadAllBytes (fi.FullName));
 
@@ -224,7 +228,18 @@ public class CoreTests : IDisposable
 		Assert.DoesNotContain ("OldTool", names);
 	}
 
-	// 3c. A failed transfer raises the core's own exception for the kind of failure.
+	// 3c. A manifest that does not parse fails every read, not only the first: no half-read list is kept.
+	[Fact]
+	public void SoftwareItems_WhenTheManifestDoesNotParse_FailEveryRead ()
+	{
+		var state = InstallationState.Instance;
+		state.SetInstallationPath (string.Format (Manifest, "http://example.invalid/").Replace ("</InstallationManifest>", ""), force: true);
+
+		Assert.ThrowsAny<XmlException> (() => state.UpdateList);
+		Assert.ThrowsAny<XmlException> (() => state.SoftwareItems);
+	}
+
+	// 3d. A failed transfer raises the core's own exception for the kind of failure.
 	[Theory]
 	[InlineData ("refused", typeof (DownloadException))]
 	[InlineData ("dropped", typeof (NoInternetConnectionException))]
@@ -260,6 +275,20 @@ public class CoreTests : IDisposable
 		Assert.Equal (incompatible, info.IncompatibleVersions.Matches (Version.Parse (installed)));
 	}
 
+	// 5. A task the installation waits for that ends cancelled is the user's abort, not a failure.
+	[Fact]
+	public void WaitForTask_WhenTheTaskIsCancelled_IsAnAbortNotAFailure ()
+	{
+		var state = InstallationState.Instance;
+		using var cts = new CancellationTokenSource (TimeSpan.FromMilliseconds (300));
+		try {
+			Assert.False (TasksManager.Instance.WaitForTask (Task.Delay (TimeSpan.FromMinutes (1), cts.Token), "Delay"));
+			Assert.Equal (InstallationStatus.AbortedByUser, state.Status);
+		} finally {
+			state.Status = InstallationStatus.InProgress;
+		}
+	}
+
 	// Leaves the state as at program start (no items loaded), so that the start-up takes the manifest it
 	// downloads: a manifest that fails to parse leaves ItemsLoaded false.
 	static void ForgetLoadedItems (InstallationState state)
@@ -290,6 +319,8 @@ public class CoreTests : IDisposable
 	{
 		readonly HttpListener listener;
 		readonly ConcurrentDictionary<string, int> counts = new ConcurrentDictionary<string, int> ();
+		// The Cookie header of each request that carried one.
+		public readonly ConcurrentQueue<string> Cookies = new ConcurrentQueue<string> ();
 
 		public readonly ConcurrentDictionary<string, byte []> Files = new ConcurrentDictionary<string, byte []> ();
 		public readonly ConcurrentDictionary<string, TimeSpan> SlowPaths = new ConcurrentDictionary<string, TimeSpan> ();
@@ -344,6 +375,8 @@ public class CoreTests : IDisposable
 			try {
 				string path = ctx.Request.Url.AbsolutePath;
 				counts.AddOrUpdate (ctx.Request.HttpMethod + " " + path, 1, (_, n) => n + 1);
+				if (ctx.Request.Headers ["Cookie"] != null)
+					Cookies.Enqueue (ctx.Request.Headers ["Cookie"]);
 				if (!Files.TryGetValue (path, out byte [] body)) {
 					response.StatusCode = 404;
 					response.Close ();

@@ -174,7 +174,11 @@ public class ItemInstallTests : IDisposable
 			Assert.True (File.Exists (Path.Combine (javaHome, "bin", "javac")), javaHome);
 			// The item fixes its home folder once per process: the one holding ~/Library/Developer/Xamarin/jdk/<jdk>.
 			string itemHome = Path.GetFullPath (Path.Combine (javaHome, "..", "..", "..", "..", ".."));
-			Assert.Contains ($"export JAVA_HOME=\"{javaHome}\"", File.ReadAllText (Path.Combine (itemHome, ".ms_openjdk_config")));
+			string fragment = Path.Combine (itemHome, ".ms_openjdk_config");
+			Assert.Contains ($"export JAVA_HOME=\"{javaHome}\"", File.ReadAllText (fragment));
+			// A shell that sources the fragment finds the kit's tools first on its PATH.
+			using (var sh = Process.Start (new ProcessStartInfo ("sh", new [] { "-c", ". \"$0\" && command -v javac", fragment }) { RedirectStandardOutput = true }))
+				Assert.Equal (Path.Combine (javaHome, "bin", "javac"), sh.StandardOutput.ReadToEnd ().Trim ());
 			ISoftwareItem again = Fresh (item);
 			Assert.False (again.NeedsUpdate ());
 			Assert.Equal (new Version (11, 0, 10, 9), again.InstalledVersion);
@@ -185,13 +189,18 @@ public class ItemInstallTests : IDisposable
 	}
 
 	// The Android SDK item reads the store's repository, downloads the missing packages, unpacks them into
-	// ~/Library/Android/sdk, points the IDE at that SDK and creates the manifest's emulator.
-	[Fact]
-	public void AndroidSdk_PackagesAreInstalledIntoTheStandardSdkAndDetected ()
+	// ~/Library/Android/sdk, points the IDE at that SDK and creates the manifest's emulator, with an SD card
+	// only when the manifest gives its size.
+	[Theory]
+	[InlineData (true)]
+	[InlineData (false)]
+	public void AndroidSdk_PackagesAreInstalledIntoTheStandardSdkAndDetected (bool sdCard)
 	{
 		string sdk = Path.Combine (home, "Library", "Android", "sdk");
 		string avds = Path.Combine (home, ".android");
 		Remove (sdk, avds);
+		if (!sdCard)
+			InstallationState.Instance.SetInstallationPath (File.ReadAllText (Path.Combine (store, "InstallationManifest.xml")).Replace ("<SdCardSize>512</SdCardSize>", ""), force: true);
 		try {
 			ISoftwareItem item = Item ("ASDK");
 			Assert.IsType<AndroidSoftwareItem> (item);
@@ -204,8 +213,9 @@ public class ItemInstallTests : IDisposable
 					"ndk/21.3.6528147/ndk-build", "platforms/android-29/android.jar", "system-images/android-29/google_apis/x86/userdata.img" })
 				Assert.True (File.Exists (Path.Combine (sdk, package)), package);
 			Assert.Equal (sdk, PreferredPath ("android-sdk"));
-			Assert.True (File.Exists (Path.Combine (avds, "avd", "Android_Emulator.avd", "config.ini")));
-			Assert.True (File.Exists (Path.Combine (avds, "avd", "Android_Emulator.avd", "sdcard.img")));
+			string avd = Path.Combine (avds, "avd", "Android_Emulator.avd");
+			Assert.Contains (sdCard ? "hw.sdCard=yes" : "hw.sdCard=no", File.ReadAllText (Path.Combine (avd, "config.ini")));
+			Assert.Equal (sdCard, File.Exists (Path.Combine (avd, "sdcard.img")));
 
 			ISoftwareItem again = Fresh (item);
 			Assert.False (again.NeedsUpdate (), $"the Android SDK still needs installing; see {Utilities.LogFilePath}");

@@ -140,22 +140,42 @@ quit
 		Assert.False (Directory.Exists ("/Applications/Visual Studio.app"));
 	}
 
-	[Fact]
-	public void InstallationSlides_ShowTheIdeAndOpenItsLink_AndTheSummaryLaunchesIt ()
+	// With a sufficient Xcode in /Applications the Xcode page is skipped and the summary reminds of nothing.
+	[Theory]
+	[InlineData (false)]
+	[InlineData (true)]
+	public void InstallationSlides_ShowTheIdeAndOpenItsLink_AndTheSummaryLaunchesIt (bool xcodeInstalled)
 	{
 		UninstallIdeAndAndroid ();
-		// No screen shows the last text: its wait holds the input open until the launch ends the program
-		// (else the wait's time-out ends it with 1).
-		var (screen, exitCode, _, opened) = WizardTests.RunProgram (WizardTests.ToInstallation + @"wait Tour of the IDE
+		const string xcode = "/Applications/Xcode.app";
+		if (xcodeInstalled) {
+			Directory.CreateDirectory (xcode + "/Contents");
+			File.WriteAllText (xcode + "/Contents/Info.plist", @"<?xml version=""1.0"" encoding=""UTF-8""?>
+<plist version=""1.0""><dict><key>CFBundleIdentifier</key><string>com.apple.dt.Xcode</string>
+<key>CFBundleShortVersionString</key><string>13.0</string></dict></plist>");
+		}
+		try {
+			// No screen shows the last text: its wait holds the input open until the launch ends the program
+			// (else the wait's time-out ends it with 1).
+			var (screen, exitCode, _, opened) = WizardTests.RunProgram (
+				(xcodeInstalled ? WizardTests.ToInstallation.Replace ("wait Some features require Xcode\nclick Continue\n", "") : WizardTests.ToInstallation) + @"wait Tour of the IDE
 click Tour of the IDE
 wait Installation successful
 click Start Visual Studio for Mac
 wait Visual Studio for Mac has started
 ");
-		Assert.True (exitCode == 0, screen.Substring (Math.Max (0, screen.Length - 3000)));
-		Assert.Contains ("Find tutorials, samples, and documentation", screen);
-		// A click anywhere on the slide opens its link.
-		Assert.Contains ("opened: https://go.microsoft.com/fwlink?linkid=856590", screen);
-		Assert.Contains ("-F /Applications/Visual Studio.app", opened);
+			Assert.True (exitCode == 0, screen.Substring (Math.Max (0, screen.Length - 3000)));
+			Assert.Contains ("Find tutorials, samples, and documentation", screen);
+			// A click anywhere on the slide opens its link.
+			Assert.Contains ("opened: https://go.microsoft.com/fwlink?linkid=856590", screen);
+			Assert.Contains ("-F /Applications/Visual Studio.app", opened);
+			if (xcodeInstalled)
+				Assert.DoesNotContain ("Friendly reminder", screen);
+			else
+				Assert.Contains ("Friendly reminder to install Xcode.", screen);
+		} finally {
+			if (xcodeInstalled)
+				Directory.Delete (xcode, true);
+		}
 	}
 }

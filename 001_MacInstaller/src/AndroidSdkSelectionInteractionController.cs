@@ -223,10 +223,10 @@ namespace MacInstaller
 
 		async void UpdateUI (AndroidSdkInstance sdk = null, bool initial = false)
 		{
-			// The initial call measures the first official MSOpenJDKInstances entry; later calls
+			// The initial call measures the first official AvailableSdks entry; later calls
 			// use the given sdk or else the first Selected entry in AvailableSdks.
 			var downloadSize = await GetDownloadSizeAsync (initial ?
-				interaction.Installer.MSOpenJDKInstances.FirstOrDefault (instance => instance != null && instance.IsOfficial) :
+				interaction.AvailableSdks.FirstOrDefault (instance => instance != null && instance.IsOfficial) :
 				sdk ?? interaction.AvailableSdks.FirstOrDefault (instance => instance != null && instance.Selected));
 			DownloadSize.StringValue = FormatSize ((long) downloadSize);
 		}

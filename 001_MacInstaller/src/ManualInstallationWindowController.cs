@@ -163,8 +163,8 @@ namespace MacInstaller {
 			if (!string.IsNullOrEmpty (introText)) {
 				IntroLabel.StringValue = introText;
 			}
-			OpenLogButton.StringValue = Catalog.GetString ("Open Log");
-			DoneButton.StringValue = Catalog.GetString ("Done");
+			OpenLogButton.Title = Catalog.GetString ("Open Log");
+			DoneButton.Title = Catalog.GetString ("Done");
 			Window.Title = string.Format (Catalog.GetString ("{0} - Manual Installation Instructions"), Utilities.ProductName);
 
 			OpenLogButton.Activated += delegate {
@@ -310,9 +310,9 @@ namespace MacInstaller {
 				bool shouldBeFile = false;
 
 				Utilities.ForEachQueryVariable (url.Query, delegate (string arg) {
-					if (arg.StartsWith ("dir=", StringComparison.Ordinal) || arg.Length < 8) {
+					if (arg.StartsWith ("dir=", StringComparison.Ordinal)) {
 						shouldBeDir &= !Utilities.QueryVariableEquals (arg, "0");
-					} else if (arg.StartsWith ("file=", StringComparison.Ordinal) || arg.Length < 8) {
+					} else if (arg.StartsWith ("file=", StringComparison.Ordinal)) {
 						shouldBeFile |= Utilities.QueryVariableEquals (arg, "1");
 					}
 				});

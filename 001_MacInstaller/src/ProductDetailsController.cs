@@ -320,7 +320,7 @@ namespace MacInstaller {
         /// <summary>
         /// Rebuilds the shared MonoDevelop description in place. An explicit font takes precedence
         /// over fontSize; with no font, a medium-weight system font of fontSize is used. The static
-        /// constructor passes 13-point, and the shrink loop passes smaller sizes.
+        /// constructor and each panel's load use 13-point, and the shrink loop passes smaller sizes.
         /// </summary>
         static void ReformatVS4MDesciption (NSFont font = null, float fontSize = DEFAULT_DESCRIPTION_FONT_SIZE)
         {
@@ -345,6 +345,8 @@ namespace MacInstaller {
             switch (SoftwareItem.GenericName) {
             case "MonoDevelop":
             case "VisualStudioMac":
+                    // A panel shrunk before leaves the shared description small: each panel starts at full size.
+                    ReformatVS4MDesciption ();
                     model = MONODEVELOP_PRODUCT;
                     model.SoftwareItem = SoftwareItem;
 
@@ -484,9 +486,13 @@ namespace MacInstaller {
 
                 descriptionFontSize--;
                 float newDescriptionFontSize = (float)descriptionFontSize;
-                // Rebuilds the shared model's description at the new size and then remeasures the
-                // Description view.
+                // Rebuilds the shared model's description at the new size, puts it into the
+                // Description view as the load does, and then remeasures the view.
                 ReformatVS4MDesciption(null, newDescriptionFontSize);
+                Description.TextStorage.MutableString.SetString(new NSString(string.Empty));
+                Description.TextStorage.Append (model.Description);
+                Description.TextStorage.AddAttribute (NSStringAttributeKey.ParagraphStyle, Description.DefaultParagraphStyle, new NSRange (0, Description.TextStorage.Length));
+                Description.TextStorage.SetAlignment (NSTextAlignment.Center, new NSRange (0, Description.TextStorage.MutableString.Length));
                 UpdateHeightConstraintToFitContents(Description, DescriptionHeight);
 
                 // Uses the same font name one point smaller, and keeps it for the next pass's

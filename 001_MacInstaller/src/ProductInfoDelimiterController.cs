@@ -53,10 +53,10 @@ namespace MacInstaller
 						Info.StringValue = value;
 						Info.SizeToFit ();
 						// The line starts 8 points right of the sized label and runs to the
-						// superview's right edge; a label ending at x=120 in a superview frame at
-						// origin 0 and 400 wide gives a line from 128 that is 272 wide.
+						// superview's right edge, both in the superview's own coordinates; a label
+						// ending at x=120 in a superview 400 wide gives a line from 128 that is 272 wide.
 						var startX = Info.Frame.Right + 8;
-						var width = Info.Superview.Frame.Right - startX;
+						var width = Info.Superview.Bounds.Right - startX;
 						Line.Frame = new CoreGraphics.CGRect (
 							startX,
 							Line.Frame.Y,

@@ -231,7 +231,7 @@ namespace MacInstaller
 			var xcodes = await ListXcodeVersions ();
 
 			// Xcode is required, but not installed
-			if (xcodes.Count () == 0) {
+			if (xcodes == null || xcodes.Count () == 0) {
 				Log.Info ("Xcode must be installed.");
 				return XcodeRequirementStatus.IsNotInstalled;
 			}
@@ -263,7 +263,7 @@ namespace MacInstaller
 			var discoverer = new XcodeFinder (InstallationState.Instance.CancellationToken);
 			var instances = await discoverer.Run ();
 
-			if (instances?.Count < 1) {
+			if (instances == null || instances.Count < 1) {
 				Log.Info ("No Xcode detected.");
 			} else {
 				Log.Debug ("Detected the following Xcode versions");

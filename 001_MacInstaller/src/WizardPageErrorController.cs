@@ -137,6 +137,10 @@ namespace MacInstaller {
 
 		void FormatErrorDetail (InstallationState iis)
 		{
+			var store = ErrorsTextView.TextStorage;
+			// Clearing first keeps repeated activations from duplicating the error list.
+			store.Replace (new NSRange (0, store.Length), string.Empty);
+
 			var errors = iis.PostedErrors;
 			if (errors == null || errors.Count == 0) {
 				AppendLineWithStyle (
@@ -146,10 +150,6 @@ namespace MacInstaller {
 					NSFontTraitMask.Bold);
 				return;
 			}
-
-			var store = ErrorsTextView.TextStorage;
-			// Clearing first keeps repeated activations from duplicating the error list.
-			store.Replace (new NSRange (0, store.Length), string.Empty);
 
 			// All NoMatch contexts share the key "NoMatch", so only the first is shown; any other
 			// context is keyed by its own hash code. For example, three NoMatch errors plus two

@@ -73,7 +73,7 @@ namespace MacInstaller {
 		/// Put on the progress bar's layer while the error slide shows. It only takes effect
 		/// because AwakeFromNib turns on LayerUsesCoreImageFilters.
 		/// </summary>
-		static CIFilter [] BWFilters = new CIFilter [] { new CIColorControls () { Saturation = 1.0f, Brightness = 0.0f, Contrast = 0.0f } };
+		static CIFilter [] BWFilters = new CIFilter [] { new CIColorControls () { Saturation = 0.0f, Brightness = 0.0f, Contrast = 1.0f } };
 
 		ProductSlidesController productSlidesController;
 		/// <summary>
@@ -556,10 +556,9 @@ namespace MacInstaller {
 							using (ThreadWrapper.Get ()) {
 								BeginInvokeOnMainThread (() => {
 									// The continuation runs whether the delay finished or was
-									// canceled, so this check does the suppressing. It reads the
-									// static field, so it checks whichever source is current when
-									// it runs.
-									if (!stillGoingCancellationTokenSource.IsCancellationRequested) {
+									// canceled, so this check does the suppressing. It checks this
+									// timer's own delay, not whichever source is current when it runs.
+									if (!task.IsCanceled) {
 										string stillGoingString = Catalog.GetString (" (still going…)");
 										// Keeps the suffix from being appended twice.
 										if (!CurrentAction.StringValue.Contains (stillGoingString)) {

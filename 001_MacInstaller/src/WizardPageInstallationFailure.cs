@@ -95,7 +95,7 @@ namespace MacInstaller
 			base.AwakeFromNib ();
 			// Outlets are connected by now, so the localized strings are assigned here rather than
 			// in the constructors.
-			OpenLogButton.StringValue = Mono.Unix.Catalog.GetString ("Open Installation Log");
+			OpenLogButton.Title = Mono.Unix.Catalog.GetString ("Open Installation Log");
 			FailureInfo.StringValue = Mono.Unix.Catalog.GetString (
 				"Something went wrong with the installation of one or more components. Please consult the " +
 				"installation log by clicking the Open Installation Log button below for any hints as " +

@@ -119,6 +119,9 @@ namespace MacInstaller
 				if (interaction == null || !interaction.IsVisible ())
 					continue;
 
+				// A return through Go Back left them subscribed, so they are taken off first.
+				interaction.BusyStart -= InteractionBusyStart;
+				interaction.BusyStop -= InteractionBusyStop;
 				interaction.BusyStart += InteractionBusyStart;
 				interaction.BusyStop += InteractionBusyStop;
 

@@ -72,6 +72,11 @@ namespace MacInstaller
 				Description = null;
 			}
 
+			if (DescriptionHeight != null) {
+				DescriptionHeight.Dispose ();
+				DescriptionHeight = null;
+			}
+
 			if (DetailsButton != null) {
 				DetailsButton.Dispose ();
 				DetailsButton = null;

@@ -98,10 +98,10 @@ namespace MacInstaller {
 			LaunchMonoDevelopButton.Title = string.Format (Catalog.GetString ("Start {0}"), "Visual Studio for Mac");
 
 			var state = InstallationState.Instance;
-			// Only this status hides the reminder. RequiredButMissing asks the user to install
-			// Xcode, and every other status, including ones where Xcode is not required, shows the
+			// A met or absent requirement hides the reminder. IsNotInstalled asks the user to
+			// install Xcode, and every other status, the licence not accepted among them, shows the
 			// update text.
-			if (state.XcodeRequirement == XcodeRequirementStatus.RequiredMetWithLicenseNotAccepted) {
+			if (state.XcodeRequirement == XcodeRequirementStatus.NotRequired || state.XcodeRequirement == XcodeRequirementStatus.InstalledCorrectVersion) {
 				NoXCodeReminder.Hidden = true;
 			} else {
 				NoXCodeReminder.StringValue = state.XcodeRequirement == XcodeRequirementStatus.IsNotInstalled 

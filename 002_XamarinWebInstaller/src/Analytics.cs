@@ -92,7 +92,7 @@ namespace Xamarin.Web.Installer
 
 		public static void Stop ()
         {
-            session.Dispose ();
+            session?.Dispose ();
 		}
 		
 		/// <summary>

@@ -242,6 +242,8 @@ namespace Xamarin.Web.Installer
 			while (!restartToken.IsCancellationRequested) {
 				itemsToDownloadInImmediateRun = DequeueItems ();
 				if (itemsToDownloadInImmediateRun != null && itemsToDownloadInImmediateRun.Any ()) {
+					// A new batch: its total is summed again on the next read.
+					totalToDownload = 0;
 					// Lower Priority values go first, and OrderBy is stable, so equal priorities
 					// keep their queue order: priorities 2, 0, 1 run as 0, 1, 2.
 					itemsToDownloadInImmediateRun = itemsToDownloadInImmediateRun.OrderBy (item => item.Priority);
@@ -652,7 +654,8 @@ namespace Xamarin.Web.Installer
 					downloadServiceItem.Exception = new NoInternetConnectionException(new NSError());
 					downloadServiceItem.AutoresetEvent.Set ();
 				} else {
-					expectedContentLength = (ulong)response.ExpectedContentLength;
+					// An unknown length (-1) counts as 0, as a failed request does.
+					expectedContentLength = response.ExpectedContentLength < 0 ? 0 : (ulong)response.ExpectedContentLength;
 					downloadServiceItem.AutoresetEvent.Set ();
 				}
 			});
@@ -712,7 +715,7 @@ namespace Xamarin.Web.Installer
 
 		/// <summary>
 		/// When cookies are given, replaces the request's headers with a single Cookie header built
-		/// from the name=value pairs; a null or empty list leaves the request unchanged.
+		/// from the name=value pairs joined by "; "; a null or empty list leaves the request unchanged.
 		/// </summary>
 		void AddCoookiesToRequest (NSMutableUrlRequest request, IEnumerable<WebNameValueItem> cookies = null)
 		{
@@ -722,7 +725,7 @@ namespace Xamarin.Web.Installer
 			if (cookies != null && cookies.Any ()) {
 				var cookieStringBuilder = new System.Text.StringBuilder ();
 				foreach (var c in cookies)
-					cookieStringBuilder.Append (string.Format ("{0}={1}", c.Name, c.Value));
+					cookieStringBuilder.Append (string.Format ("{0}{1}={2}", cookieStringBuilder.Length > 0 ? "; " : "", c.Name, c.Value));
 				request.Headers = new NSDictionary (new NSString ("Cookie"), new NSString (cookieStringBuilder.ToString ()));
 			}
 		}

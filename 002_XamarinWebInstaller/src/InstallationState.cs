@@ -455,7 +455,7 @@ namespace Xamarin.Web.Installer
 
 			var list = new Dictionary <UpdateInfo, ISoftwareItem> ();
 			var map = new Dictionary <string, ISoftwareItem> (StringComparer.Ordinal);
-			updateList = new System.Collections.Generic.List<UpdateInfo> ();
+			var updates = new System.Collections.Generic.List<UpdateInfo> ();
 
 			var xml = new XmlDocument ();
 			// A null resolver stops external DTDs and entities from being fetched while loading.
@@ -476,7 +476,7 @@ namespace Xamarin.Web.Installer
 					continue;
 
 				info = new UpdateInfo (element, instCountNo++);
-				updateList.Add (info);
+				updates.Add (info);
 				item = GetSoftwareItem (info);
 				list [info] = item;
 				// When several entries share a generic name, all of them stay in list, but the map
@@ -497,7 +497,7 @@ namespace Xamarin.Web.Installer
 			// softwareItems and the map; it stays in UpdateList. If entry A lists "HAXM", the HAXM
 			// item is no longer counted or found by name.
 			foreach (string id in itemsToDisable) {
-				info = updateList.Find (u => String.Compare (u.GenericName, id, StringComparison.Ordinal) == 0);
+				info = updates.Find (u => String.Compare (u.GenericName, id, StringComparison.Ordinal) == 0);
 				if (info == null)
 					continue;
 				if (list.ContainsKey (info))
@@ -507,8 +507,9 @@ namespace Xamarin.Web.Installer
 					map.Remove (id);
 			}
 
-			// Fields are replaced only after a full parse, so a failed parse leaves any previous
-			// items in place.
+			// Fields are replaced only after a full parse, so a failed parse leaves the lists unset
+			// and the next read parses again.
+			updateList = updates;
 			softwareItems = list;
 			softwareItemMap = map;
 			ItemsLoaded = true;

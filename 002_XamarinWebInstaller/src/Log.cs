@@ -5,7 +5,7 @@
  * enqueues it. Error and Exception also post a telemetry fault. The static constructor starts the
  * writer thread, which drains the queue every 100 ms. It hands each context to every logger whose
  * trigger level allows it, or to a fallback file when no logger is registered. QuitWriters stops
- * the loggers first and then the writer loop.
+ * the writer loop first, hands on what is still queued, and then stops the loggers.
  */
 using System;
 using System.Collections.Concurrent;
@@ -34,6 +34,7 @@ namespace Xamarin.Web.Installer
 		/// sleep.
 		/// </summary>
 		static bool quit = false;
+		static Thread writerThread;
 
 		/// <summary>
 		/// Each key found in a message is replaced by its value before the message is queued or
@@ -44,7 +45,7 @@ namespace Xamarin.Web.Installer
 		static Log ()
 		{
 			AnonymizationMappings = new ConcurrentDictionary <string, string> (StringComparer.Ordinal);
-			var writerThread = new Thread (WriterWorker);
+			writerThread = new Thread (WriterWorker);
 			// A foreground thread means the process cannot exit until QuitWriters ends the writer
 			// loop.
 			writerThread.IsBackground = false;
@@ -263,8 +264,13 @@ namespace Xamarin.Web.Installer
 
 		public static void QuitWriters ()
 		{
-			// Each logger is told to quit and joined in turn, and only then is the central writer
-			// loop stopped.
+			// The central writer loop is stopped first and what it left queued is handed on, so
+			// the loggers get every entry; then each logger is told to quit and joined in turn.
+			quit = true;
+			writerThread.Join ();
+			IErrorContext queued;
+			while (logMessageQueue.TryDequeue (out queued))
+				WriteContextToLoggers (queued);
 			foreach (var kvp in loggers) {
 				var logger = kvp.Value;
 				if (logger == null)
@@ -281,7 +287,6 @@ namespace Xamarin.Web.Installer
 					BaseLogger.WriteFallback (LogErrorLevel.Error, String.Format ("Failed to join logger worker thread. {0}", ex.ToString ()));
 				}
 			}
-			quit = true;
 		}
 
 		public static string Anonymize (string data)

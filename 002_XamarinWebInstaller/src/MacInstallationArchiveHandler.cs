@@ -283,7 +283,7 @@ namespace Xamarin.Web.Installer
 					// so "installer:%42.5" yields 42.5; "installer:PHASE:" has 16 and
 					// "installer:STATUS:" has 17.
 					if (line.StartsWith ("installer:%", StringComparison.OrdinalIgnoreCase)) {
-						if (!Double.TryParse (line.Substring (11), out perc))
+						if (!Double.TryParse (line.Substring (11), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out perc))
 							Log.Info ("Installer passed unexpected percentage string: {0}", line);
 					} else if (line.StartsWith ("installer:PHASE:", StringComparison.Ordinal)) {
 						msg = line.Substring (16).Trim ();
@@ -365,12 +365,10 @@ namespace Xamarin.Web.Installer
 			// Make backup of the original app
 			if (Directory.Exists (finalAppPath)) {
 				// The old app is renamed to a free backup name, and the backup is skipped when no
-				// name is free. IsPathWritable returns false for a missing directory, so after the
-				// old app has been moved away the check below sets parentWritable to false and the
-				// copy runs elevated.
+				// name is free.
 				MakeDirectoryBackup (finalAppPath, FindApplicationBackupDirectoryName (applicationsDir, appName), parentWritable);
 				// If the above function backs up the app by moving it, we need to refresh the _parentWritable_ variable
-				if (!IsPathWritable (finalAppPath))
+				if (!IsPathWritable (applicationsDir))
 					parentWritable = false;
 			}
 
@@ -395,12 +393,12 @@ namespace Xamarin.Web.Installer
 					throw new InstallException ("Failed to copy application directory to its destination.");
 				}
 			}
-			ForceAppIconsRefresh (finalAppPath);
-
 			// A copy made without elevation already belongs to the current user, so ownership is
-			// fixed only after an elevated copy.
-			if (!elevate)
+			// fixed only after an elevated copy, and the icon refresh runs once the user owns it.
+			if (!elevate) {
+				ForceAppIconsRefresh (finalAppPath);
 				return;
+			}
 
 			// Fix ownership
 			Log.Debug ("Chowning directory {0} to {1}:{2}", finalAppPath, uid, gid);
@@ -415,6 +413,7 @@ namespace Xamarin.Web.Installer
 
 				throw new InstallException ("Failed to change ownersip of application directory to the current user");
 			}
+			ForceAppIconsRefresh (finalAppPath);
 		}
 
 		/// <summary>

@@ -65,8 +65,8 @@ namespace Xamarin.Web.Installer {
 
 			System.Version updateVersion = null;
 			// An unparsable Info.Version forces installation without probing the disk.
-			if (!System.Version.TryParse (Info.Version, out updateVersion)) {
-				Log.Error ("Failed to parse {0} JDK update version from '{1}'", JDKName, Info.Version);
+			if (!System.Version.TryParse (Info?.Version, out updateVersion)) {
+				Log.Error ("Failed to parse {0} JDK update version from '{1}'", JDKName, Info?.Version);
 				NeedsInstall = true;
 			} else {
 				string systemJavaVMDir = System.IO.Path.Combine (
@@ -80,7 +80,7 @@ namespace Xamarin.Web.Installer {
 			}
 
 			if (NeedsInstall)
-				Log.Info ("{0} JDK {1} needs to be installed.", JDKName, Info.Version);
+				Log.Info ("{0} JDK {1} needs to be installed.", JDKName, Info?.Version);
 
 			return NeedsInstall;
 		}

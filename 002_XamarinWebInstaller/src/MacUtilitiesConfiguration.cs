@@ -409,7 +409,8 @@ namespace Xamarin.Web.Installer
 			if (Mono.Unix.Native.Syscall.readlink (source, symlinkTarget) == -1)
 				throw new System.InvalidOperationException (string.Format ("Failed to read symbolic link '{0}'. {1}", source, Mono.Unix.Native.Stdlib.strerror (Mono.Unix.Native.Stdlib.GetLastError ())));
 
-			if (FileExists (target, true))
+			// Links are not followed, so a link whose destination is gone is removed too.
+			if (FileExists (target, false))
 				File.Delete (target);
 
 			if (Mono.Unix.Native.Syscall.symlink (symlinkTarget.ToString (), target) == -1)

@@ -45,7 +45,7 @@ namespace Xamarin.Web.Installer {
 			// extract the version we need
 			if (!Version.TryParse (Info.Version, out updateVersion)) {
 				Log.Error ("Failed to parse Mono update version from '{0}'", Info.Version);
-			} else if (IsCurrentMonoNewEnough (FrameworkBasePath, updateVersion, out currentVersion)) {
+			} else if (IsCurrentMonoNewEnough (FrameworkBasePath, updateVersion, out currentVersion) || HasCorrectMonoVersion (FrameworkBasePath, updateVersion, out currentVersion)) {
 				IsInstalled = true;
 				NeedsInstall = false;
 				InstalledVersion = currentVersion;

@@ -60,6 +60,7 @@ namespace Xamarin.Web.Installer
 			lock (itemsLock) {
 				if (!items.Contains (item))
 					return;
+				item.Changed -= ItemChanged;
 				items.Remove (item);
 			}
 		}

@@ -124,14 +124,16 @@ namespace Xamarin.Web.Installer
 		public bool Remove (T item)
 		{
 			// Returns false without touching the list when the item is absent; only the first
-			// equal item is removed.
-			int index = this.IndexOf (item);
-			if (index == -1) {
-				return false;
+			// equal item is removed. Lookup and removal hold the lock together.
+			lock (this.syncRoot) {
+				int index = this.IndexOf (item);
+				if (index == -1) {
+					return false;
+				}
+
+				this.RemoveItem (index);
+				return true;
 			}
-			
-			this.RemoveItem (index);
-			return true;
 		}
 
 		public void RemoveAt (int index)
@@ -297,8 +299,7 @@ namespace Xamarin.Web.Installer
 		{
 			// Throws NotSupportedException up front for a read-only list.
 			CheckWritable (this.list);
-			int index = this.IndexOf (ConvertItem (value));
-			this.RemoveItem (index);
+			this.Remove (ConvertItem (value));
 		}
 
 		bool ICollection.IsSynchronized {

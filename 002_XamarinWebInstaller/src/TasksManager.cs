@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
@@ -112,7 +113,7 @@ namespace Xamarin.Web.Installer
 				if (t.IsCanceled) {
 					initialTaskCompletionSource.TrySetCanceled ();
 				}
-			}, state.CancellationToken);
+			}, CancellationToken.None);
 		}
 
 		void OnInitialTaskProgress (string message)
@@ -196,6 +197,9 @@ namespace Xamarin.Web.Installer
 				task.Wait (state.CancellationToken);
 			} catch (OperationCanceledException) {
 				cancelled = true;
+			} catch (AggregateException ae) when (ae.InnerExceptions.Count > 0 && ae.InnerExceptions.All (e => e is OperationCanceledException)) {
+				// The awaited task itself was cancelled.
+				cancelled = true;
 			} catch (ObjectDisposedException ode) {
 				Log.Exception ("{0} task was disposed", ode, taskName);
 				ErrorService.Instance.Post (String.Format (GettextHelper.GetString("{0} task was disposed"), taskName), ErrorLocation.TasksManager, ode);
@@ -219,8 +223,8 @@ namespace Xamarin.Web.Installer
 				return false;
 			}
 
-			// Reached when the wait itself was cancelled; status becomes AbortedByUser with cause
-			// Other.
+			// Reached when the wait itself or the awaited task was cancelled; status becomes
+			// AbortedByUser with cause Other.
 			if (cancelled || task.IsCanceled) {
 				Log.Info ("{0} was cancelled.", taskName);
 				state.Status = InstallationStatus.AbortedByUser;

@@ -38,6 +38,9 @@ namespace Xamarin.Web.Installer {
 				return httpMessage;
 			}
 	
+			// The next hop makes its own response.
+			httpMessage.Dispose ();
+
 			// Test for redirects
 			if (redirections == 0) {
 				throw new InstallException ($"Maximum number of redirections exceeded for URL '{url}'");
@@ -72,16 +75,12 @@ namespace Xamarin.Web.Installer {
 			// header is still added.
 			var sb = string.Empty;
 	
-			int count = 0;
-	
 			foreach (var cookie in cookies) {
-				count++;
 				if (cookie != null && !string.IsNullOrEmpty (cookie.Value)) {
-					sb += $"{cookie.Name}={cookie.Value}";
-				
-					if (count < cookies.Count ()) {
+					if (sb.Length > 0) {
 						sb += "; ";
 					}
+					sb += $"{cookie.Name}={cookie.Value}";
 				}
 			}
 	

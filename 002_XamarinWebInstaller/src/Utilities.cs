@@ -194,6 +194,9 @@ namespace Xamarin.Web.Installer
             if (drives == null || drives.Length == 0)
                 return "/";
 
+            // The deepest mount point holding the path wins, as "/" holds every path.
+            string deepest = "/";
+
             foreach (var drive in drives) {
                 if (drive?.RootDirectory == null || string.IsNullOrEmpty (drive.RootDirectory.FullName))
                     continue;
@@ -202,12 +205,12 @@ namespace Xamarin.Web.Installer
                 if (!driveRootDir.EndsWith ("/", StringComparison.Ordinal))
                     driveRootDir += "/";
 
-                if (!path.StartsWith (driveRootDir, StringComparison.OrdinalIgnoreCase))
+                if (!path.StartsWith (driveRootDir, StringComparison.OrdinalIgnoreCase) || driveRootDir.Length <= deepest.Length)
                     continue;
-                return driveRootDir;
+                deepest = driveRootDir;
             }
 
-            return "/";
+            return deepest;
         }
 
         /// <summary>
@@ -1002,7 +1005,7 @@ namespace Xamarin.Web.Installer
                 throwRequested = throwOnMissing;
             }
 
-            if (!quiet && throwRequested) {
+            if (throwRequested) {
                 throw new InstallException (Resources.Xamarin_Web_Installer_Installer_Utilities.CannotGetListFromResources, exception);
             }
 
@@ -1478,10 +1481,12 @@ namespace Xamarin.Web.Installer
                 }
 
                 if (string.IsNullOrEmpty (fileName) && !namedProcess)
-                    return null;
+                    continue;
+                if (!string.IsNullOrEmpty (fileName) && string.Compare (fileName, inPath, StringComparison.Ordinal) != 0)
+                    continue;
 
                 try {
-                    if (string.Compare (byName, p.ProcessName, StringComparison.OrdinalIgnoreCase) != 0)
+                    if (namedProcess && string.Compare (byName, p.ProcessName, StringComparison.OrdinalIgnoreCase) != 0)
                         continue;
                 } catch (Exception) {
                     continue;

@@ -109,8 +109,8 @@ namespace Xamarin.Web.Installer
 		{
 			// The difference since the previous tick, one second earlier, is the speed; for
 			// example, counts of 3,000,000 and then 4,500,000 bytes give 1,500,000 bytes per
-			// second.
-			Interlocked.Exchange (ref bytesPerSecond, (long) (downloadedSoFar - previousDownloadedSoFar));
+			// second. A count that dropped (a failed item's bytes taken off) gives 0.
+			Interlocked.Exchange (ref bytesPerSecond, downloadedSoFar < previousDownloadedSoFar ? 0 : (long) (downloadedSoFar - previousDownloadedSoFar));
 			previousDownloadedSoFar = downloadedSoFar;
 		}
 

@@ -330,9 +330,9 @@ namespace Xamarin.Web.Installer.Installer {
 
 			if (asio.DownloadAllTags || avds == null || avds.Count == 0) {
 				if (asio.Tags != null)
-					qualifiedTags = new HashSet <string> (asio.Tags);
+					qualifiedTags = new HashSet <string> (asio.Tags, StringComparer.OrdinalIgnoreCase);
 			} else {
-				var avdTags = new HashSet <string> ();
+				var avdTags = new HashSet <string> (StringComparer.OrdinalIgnoreCase);
 				foreach (AvdInfo info in avdList) {
 					if (info == null || info.Tags == null || info.Tags.Count == 0)
 						continue;
@@ -360,8 +360,8 @@ namespace Xamarin.Web.Installer.Installer {
 				qualifiedTags.Add ("default");
 
 			// A system image qualifies only when its API level equals the platform exactly, its
-			// ABI is in the qualified set and its tag ID is in the qualified set. These HashSets
-			// use the default comparer, so this last tag check is case-sensitive.
+			// ABI is in the qualified set and its tag ID is in the qualified set. The tags from the
+			// manifest are compared ignoring case, as their validation above does.
 			return components.AllSystemImages (AndroidSystemImageAbi.Unknown, si => {
 				var info = si?.Info as AndroidComponentInfoSystemImage;
 				if (info == null)
@@ -1400,8 +1400,8 @@ namespace Xamarin.Web.Installer.Installer {
 			// DEFAULT_AVD_PLATFORM.
 			string target = $"android-{GetAvdConfig<string> (avdTarget, DEFAULT_AVD_PLATFORM)}";
 			// A size of 512 gives "512M", the form that both the sdcard.size key and mksdcard
-			// receive.
-			string sdCard = $"{GetAvdConfig<uint?> (info.SdCardSize)}M";
+			// receive; without a size there is no card.
+			string sdCard = info.SdCardSize == null ? null : $"{GetAvdConfig<uint?> (info.SdCardSize)}M";
 			string ramSize = GetAvdConfig<uint?> (info.RamSize, DEFAULT_AVD_RAM_SIZE);
 			string skinName = GetAvdConfig<string> (info.SkinName, DEFAULT_AVD_SKIN);
 
@@ -1602,25 +1602,27 @@ namespace Xamarin.Web.Installer.Installer {
 				throw new InstallException ($"Failure to copy user data image file from '{userDataImagePath}' to '{dataFile}'", ex);
 			}
 
-			// mksdcard is run from the SDK's tools folder with a hidden window. The -l option
-			// passes the card label, followed by the size and the target sdcard.img. A non-zero
-			// exit code logs the tool's output and throws.
-			string mkSdCardCommand = Path.Combine (basePath, "tools", sdkComponents ["mksdcard"]);
-			int status = 0;
-			try {
-				dataFile = Path.Combine (avdPath, "sdcard.img");
-				Log.Debug ("Generating SD card image {0}", dataFile);
-				string output = CommonUtilities.RunCommand ((string) null, mkSdCardCommand, ref status, false, psi => psi.WindowStyle = ProcessWindowStyle.Hidden, "-l X.A", sdCard, dataFile);
+			// With a card size, mksdcard is run from the SDK's tools folder with a hidden window. The
+			// -l option passes the card label, followed by the size and the target sdcard.img. A
+			// non-zero exit code logs the tool's output and throws.
+			if (sdCard != null) {
+				string mkSdCardCommand = Path.Combine (basePath, "tools", sdkComponents ["mksdcard"]);
+				int status = 0;
+				try {
+					dataFile = Path.Combine (avdPath, "sdcard.img");
+					Log.Debug ("Generating SD card image {0}", dataFile);
+					string output = CommonUtilities.RunCommand ((string) null, mkSdCardCommand, ref status, false, psi => psi.WindowStyle = ProcessWindowStyle.Hidden, "-l X.A", sdCard, dataFile);
 
-				if (status != 0) {
-					Log.Info ("{0} returned with error code {1}, output follows", mkSdCardCommand, status);
-					Log.Info (output);
-					throw new InstallException (Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed);
+					if (status != 0) {
+						Log.Info ("{0} returned with error code {1}, output follows", mkSdCardCommand, status);
+						Log.Info (output);
+						throw new InstallException (Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed);
+					}
+				} catch (InstallException) {
+					throw;
+				} catch (Exception ex) {
+					throw new InstallException (Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed, ex);
 				}
-			} catch (InstallException) {
-				throw;
-			} catch (Exception ex) {
-				throw new InstallException (Resources.Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed, ex);
 			}
 
 			Log.Debug ("Android Emulator '{0}' created in '{1}'.", name, avdPath);

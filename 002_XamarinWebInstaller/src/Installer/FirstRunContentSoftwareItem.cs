@@ -37,11 +37,11 @@ namespace Xamarin.Web.Installer.Installer
 						{
 							// content is the form: "version build_date"
 							var parts = updateinfoContents.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-							// The second space-separated token is the one parsed, e.g. "abc 42"
+							// The first space-separated token is the one parsed, e.g. "42 2020-09-13"
 							// yields "42", which is fixed up to "42.0".
-							if (parts.Length >= 2 && !string.IsNullOrEmpty(parts[1]))
+							if (parts.Length >= 2 && !string.IsNullOrEmpty(parts[0]))
 							{
-								updateinfoContents = GetVersionWithFixup(parts[1].Trim());
+								updateinfoContents = GetVersionWithFixup(parts[0].Trim());
 								if (updateinfoContents != null)
 								{
 									Version installedV;

@@ -50,7 +50,7 @@ namespace Xamarin.Web.Installer.Installer
 			else {
 				Version previousVersion;
 				if (!Version.TryParse (xideVersion, out previousVersion)) {
-					Log.Error (string.Format ("Failed to parse previous ${0} version from '{1}'", ProductName, xideVersion));
+					Log.Error (string.Format ("Failed to parse previous {0} version from '{1}'", ProductName, xideVersion));
 				}
 				else {
 					InstalledVersion = previousVersion;

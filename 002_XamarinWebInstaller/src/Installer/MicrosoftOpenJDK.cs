@@ -113,7 +113,7 @@ namespace Xamarin.Web.Installer.Installer
 			using (var sw = new StreamWriter (fileStream, new UTF8Encoding (false))) {
 				sw.WriteLine ("# Note that this file will be overwritten by the Visual Studio for Mac installer/updater whenever OpenJDK is updated by it!");
 				sw.WriteLine ($"export JAVA_HOME=\"{rootJavaDir}\"");
-				sw.WriteLine ($"export PATH=\"\\\"{rootJavaDir}\\\";$PATH\"");
+				sw.WriteLine ($"export PATH=\"{Path.Combine (rootJavaDir, "bin")}:$PATH\"");
 			};
 			return true;
 		}

@@ -291,9 +291,6 @@ namespace Xamarin.Installer.AndroidSDK
 			return foundInstances.TryGetValue (path ?? "", out AndroidSdkInstance found) ? found : DiscoveredSdkInstances.FirstOrDefault (i => i.Path == path);
 		}
 
-		// The SDKs that Discover () found (the official one among them).
-		public IList<AndroidSdkInstance> MSOpenJDKInstances => DiscoveredSdkInstances;
-
 		/// <summary>
 		/// The given components that the allowed channels (all, when none are given) offer, once per package path.
 		/// </summary>

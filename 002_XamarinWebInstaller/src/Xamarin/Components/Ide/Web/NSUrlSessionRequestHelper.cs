@@ -24,9 +24,9 @@ namespace Xamarin.Components.Ide.Web
 		}
 
 		/// <summary>
-		/// createRequest must not be null, while prepareRequest is optional and runs once before
-		/// the first attempt. The request is disposed when this method returns, but the returned
-		/// response is not.
+		/// createRequest must not be null, while prepareRequest is optional; each attempt sends a
+		/// new request from them, as a sent request cannot be sent again. The request is disposed
+		/// when its attempt ends, but the returned response is not.
 		/// </summary>
 		public HttpResponseMessage GetResponse(Func<HttpRequestMessage> createRequest, Action<HttpRequestMessage> prepareRequest)
 		{
@@ -34,10 +34,9 @@ namespace Xamarin.Components.Ide.Web
 				throw new ArgumentNullException(nameof(createRequest));
 			}
 
-			using (var request = createRequest()) {
-				prepareRequest?.Invoke(request);
-
-				return ResiliencyPolicies.RetryIfTimeout(5).Execute(() => {
+			return ResiliencyPolicies.RetryIfTimeout(5).Execute(() => {
+				using (var request = createRequest()) {
+					prepareRequest?.Invoke(request);
 					try {
 						// With ResponseHeadersRead the send completes once headers arrive, which
 						// leaves the body for the caller to read from the response.
@@ -62,8 +61,8 @@ namespace Xamarin.Components.Ide.Web
 						// unwrapped so the retry policy can match it.
 						throw innerException;
 					}
-				});
-			}
+				}
+			});
 		}
 
 		// Prevents stack trace loss
