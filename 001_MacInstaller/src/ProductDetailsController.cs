@@ -139,7 +139,7 @@ namespace MacInstaller {
         {
             var FONT = NSFont.SystemFontOfSize (DEFAULT_DESCRIPTION_FONT_SIZE, NSFontWeight.Medium);
 
-            ReformatVS4MDesciption (FONT, DEFAULT_DESCRIPTION_FONT_SIZE);
+            ReformatVS4MDescription (FONT, DEFAULT_DESCRIPTION_FONT_SIZE);
 
             MONODEVELOP_PRODUCT.AdditionalInfo = new NSMutableAttributedString (GetString ("Some features require Xcode"));
 
@@ -322,7 +322,7 @@ namespace MacInstaller {
         /// over fontSize; with no font, a medium-weight system font of fontSize is used. The static
         /// constructor and each panel's load use 13-point, and the shrink loop passes smaller sizes.
         /// </summary>
-        static void ReformatVS4MDesciption (NSFont font = null, float fontSize = DEFAULT_DESCRIPTION_FONT_SIZE)
+        static void ReformatVS4MDescription (NSFont font = null, float fontSize = DEFAULT_DESCRIPTION_FONT_SIZE)
         {
             var fnt = font ?? NSFont.SystemFontOfSize (fontSize, NSFontWeight.Medium);
 
@@ -346,7 +346,7 @@ namespace MacInstaller {
             case "MonoDevelop":
             case "VisualStudioMac":
                     // A panel shrunk before leaves the shared description small: each panel starts at full size.
-                    ReformatVS4MDesciption ();
+                    ReformatVS4MDescription ();
                     model = MONODEVELOP_PRODUCT;
                     model.SoftwareItem = SoftwareItem;
 
@@ -488,7 +488,7 @@ namespace MacInstaller {
                 float newDescriptionFontSize = (float)descriptionFontSize;
                 // Rebuilds the shared model's description at the new size, puts it into the
                 // Description view as the load does, and then remeasures the view.
-                ReformatVS4MDesciption(null, newDescriptionFontSize);
+                ReformatVS4MDescription(null, newDescriptionFontSize);
                 Description.TextStorage.MutableString.SetString(new NSString(string.Empty));
                 Description.TextStorage.Append (model.Description);
                 Description.TextStorage.AddAttribute (NSStringAttributeKey.ParagraphStyle, Description.DefaultParagraphStyle, new NSRange (0, Description.TextStorage.Length));

@@ -165,13 +165,11 @@ namespace MacInstaller
 				itemText = new NSMutableAttributedString ("macOS");
 			} else if (si.GenericName.Equals ("DotNetCore20")) {
 				itemText = new NSMutableAttributedString (".NET Core");
-				var asValue = " + ASP.NET Core";
-				var subString = new NSAttributedString (asValue, NSFont.SystemFontOfSize (VersionInfo.Font.PointSize), VersionInfo.TextColor);
+				var subString = new NSAttributedString (" + ASP.NET Core", NSFont.SystemFontOfSize (VersionInfo.Font.PointSize), VersionInfo.TextColor);
 				itemText.Append (subString);
 			} else if (si.GenericName.Equals ("XAndroid") || si.GenericName.Equals ("XIOS")) {
 				itemText = new NSMutableAttributedString (si.Name.Replace ("Xamarin.", String.Empty).Replace ("Xamarin ", string.Empty));
-				var asValue = " + Xamarin.Forms";
-				var subString = new NSAttributedString (asValue, NSFont.SystemFontOfSize (VersionInfo.Font.PointSize), VersionInfo.TextColor);
+				var subString = new NSAttributedString (" + Xamarin.Forms", NSFont.SystemFontOfSize (VersionInfo.Font.PointSize), VersionInfo.TextColor);
 				itemText.Append (subString);
 			} else {
 				itemText = new NSMutableAttributedString (si.Name);
@@ -191,7 +189,7 @@ namespace MacInstaller
 				VersionInfo.StringValue = String.Empty;
 			}
 
-			if (si is HAXMSoftwareItem haxMsoftwareItem && haxMsoftwareItem.UseNativeHypervisor()) {
+			if (si is HAXMSoftwareItem haxmSoftwareItem && haxmSoftwareItem.UseNativeHypervisor()) {
 				VersionInfo.StringValue = String.Empty;
 			}
 

@@ -77,7 +77,7 @@ namespace MacInstaller
 
 			SoftwareItems = sis.ToList ();
 
-			PopulateSubviewsFromProducs ();
+			PopulateSubviewsFromProducts ();
 			StartSlidesSwitching ();
 		}
 
@@ -107,7 +107,7 @@ namespace MacInstaller
 			}
 		}
 
-		void PopulateSubviewsFromProducs ()
+		void PopulateSubviewsFromProducts ()
 		{
 			productSlideControllers.Clear ();
 
@@ -195,7 +195,7 @@ namespace MacInstaller
 
 			// Rebuilding sets currentSlideIndex back to 0, so rotation restarts at the first
 			// slide.
-			PopulateSubviewsFromProducs ();
+			PopulateSubviewsFromProducts ();
 			StartSlidesSwitching ();
 		}
 
