@@ -408,9 +408,8 @@ namespace MacInstaller {
 			var softwareItems = new List<ISoftwareItem> ();
 			foreach (var kvp in InstallationState.Instance.SoftwareItems) {
 				var item = kvp.Value;
-				var shadowCopy = item;
 				
-				if (shadowCopy == null)
+				if (item == null)
 					continue;
 
 				if (!item.NeedsInstall)
@@ -419,7 +418,7 @@ namespace MacInstaller {
 				if (item.IsSelectable && !item.SelectedForInstallation)
 					continue;
 
-				softwareItems.Add (shadowCopy);
+				softwareItems.Add (item);
 			}
 
 			if (productSlidesController == null) {

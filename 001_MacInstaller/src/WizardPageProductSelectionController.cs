@@ -431,8 +431,8 @@ namespace MacInstaller
         /// </summary>
         public override bool CanContinue()
         {
-            var selectedSdk = productInfoControllers.FirstOrDefault(pic => pic.SoftwareItem.GenericName == "ASDK");
-            if (selectedSdk == null || !selectedSdk.SoftwareItem.IsInstalled)
+            var asdk = productInfoControllers.FirstOrDefault(pic => pic.SoftwareItem.GenericName == "ASDK");
+            if (asdk == null || !asdk.SoftwareItem.IsInstalled)
             {
                 return hasSomethingToInstallOrUpdate;
             }
@@ -443,9 +443,9 @@ namespace MacInstaller
             {
                 if (!selectSdkInteraction.Proceed)
                 {
-                    var ask = productInfoControllers.FirstOrDefault(pic => pic.SoftwareItem.GenericName == "ASDK")
+                    var asdkItem = productInfoControllers.FirstOrDefault(pic => pic.SoftwareItem.GenericName == "ASDK")
                         ?.SoftwareItem;
-                    if (ask is AndroidSoftwareItem androidSoftwareItem)
+                    if (asdkItem is AndroidSoftwareItem androidSoftwareItem)
                     {
                         if (!selectSdkInteraction.AvailableSdks.Any(item => item.Selected))
                         {
@@ -461,9 +461,9 @@ namespace MacInstaller
                     }
                 }
 
-                AndroidSdkInstance defaultSdkInstance = selectSdkInteraction.AvailableSdks.First(item => item.Selected);
-                Log.Info("Resetting IDE's Android SDK location to '{0}'", defaultSdkInstance.Path);
-                AndroidSdk.SetPreferredAndroidSdkPath(defaultSdkInstance.Path);
+                AndroidSdkInstance selectedSdkInstance = selectSdkInteraction.AvailableSdks.First(item => item.Selected);
+                Log.Info("Resetting IDE's Android SDK location to '{0}'", selectedSdkInstance.Path);
+                AndroidSdk.SetPreferredAndroidSdkPath(selectedSdkInstance.Path);
             }
 
             return hasSomethingToInstallOrUpdate;
