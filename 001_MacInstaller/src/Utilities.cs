@@ -81,8 +81,6 @@ namespace MacInstaller
 			var installState = InstallationState.Instance;
 			Log.Info ("Done. All steps{0} completed. Failure: {1}; Status: {2}", installState.AllStepsCompleted ? string.Empty : " not", installState.Failure, installState.Status);
 
-			var d = new Dictionary<string, object> (StringComparer.Ordinal);
-
 			// A failure is logged as Failure whatever the stored status is. An incomplete run then
 			// adds an Aborted entry flagged as abort or interrupt. Every run ends with Done, and
 			// all of these are logged before the writers quit.
@@ -93,10 +91,6 @@ namespace MacInstaller
 			}
 
 			if (!installState.AllStepsCompleted) {
-				if (installState.Status == InstallationStatus.AbortedByUser) {
-					var currentPageName = installState.AbortedPageName;
-				}
-
 				Utilities.LogStatus (InstallationStatus.AbortedByUser, InstallationFailureCause.None, ex: null, storeInGlobalState: true);
 			}
 

@@ -272,8 +272,6 @@ namespace MacInstaller {
 		{
 			base.Initialize (kind, bulletText, pageTitle);
 
-			var imageProvider = Xamarin.Web.Installer.Utilities.ImageResourceProvider;
-
 			ContinueButtonState = ContinueButtonStates.None;
 		}
 		
