@@ -169,8 +169,7 @@ namespace Xamarin.Web.Installer.Installer
 				// Both lambdas capture line, colon and fieldName, which are assigned later in each
 				// iteration before the lambdas are called.
 				Func<string> getFieldValue = () => {
-					var valueField = line.Substring (colon + 1).Trim ();
-					return valueField;
+					return line.Substring (colon + 1).Trim ();
 				};
 				Func<string, bool> isFieldMatching = (string name) => { return String.Compare (name, fieldName, StringComparison.OrdinalIgnoreCase) == 0; };
 
@@ -412,7 +411,7 @@ namespace Xamarin.Web.Installer.Installer
 				return false;
 			}
 
-			if (o as string is string s) {
+			if (o is string s) {
 				sv = s;
 				return true;
 			}

@@ -148,7 +148,7 @@ namespace Xamarin.Web.Installer.Installer {
 			// Example: a 16 GiB host gives 8 GiB, that is 8192 MB, above 2048, so -m 8192 is
 			// passed. A 4 GiB host gives exactly 2048 MB and an unknown size (0) gives 2048, and
 			// both keep HAXM's default.
-			UInt64 ramsize = (host_ram_size > 0 && host_ram_size > DefaultRAMSize) ? (UInt64)(host_ram_size / 2) : DefaultRAMSize;
+			UInt64 ramsize = (host_ram_size > 0 && host_ram_size > DefaultRAMSize) ? host_ram_size / 2 : DefaultRAMSize;
 			ramsize /= 1024;
 			ramsize /= 1024;
 
