@@ -25,9 +25,9 @@ namespace Xamarin.Web.Installer
 		public MacLinkString(string orig)
 		{
 			Original = orig;
-			var stuff = orig.Trim (TrimWrapper).Split (pipeChar);
-			Display = (stuff.Length > 1) ? stuff [1].Trim () : stuff [0].Trim ();
-			Link = (stuff.Length > 1) ? Foundation.NSUrl.FromString (stuff [0].Trim ()) : null;
+			var parts = orig.Trim (TrimWrapper).Split (pipeChar);
+			Display = (parts.Length > 1) ? parts [1].Trim () : parts [0].Trim ();
+			Link = (parts.Length > 1) ? Foundation.NSUrl.FromString (parts [0].Trim ()) : null;
 		}
 
 		static char[] TrimWrapper = { '<', '>' };

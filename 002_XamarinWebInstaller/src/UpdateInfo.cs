@@ -168,8 +168,8 @@ namespace Xamarin.Web.Installer {
 			// Only element children are handled; text and comment nodes are skipped. Children are
 			// read in document order. A repeated scalar element such as Version keeps the last
 			// value, while AVD, ManualInstructions and unknown elements accumulate.
-			foreach (var clone in element.ChildNodes) {
-				XmlElement el = clone as XmlElement;
+			foreach (var child in element.ChildNodes) {
+				XmlElement el = child as XmlElement;
 				if (el == null)
 					continue;
 				InvokeElementHandler (el);
@@ -771,9 +771,9 @@ namespace Xamarin.Web.Installer {
 					bool internallyHandled;
 
 					if (String.IsNullOrEmpty (ext) && !String.IsNullOrEmpty (Url)) {
-						int extLen = Url.LastIndexOf ('.');
-						if (extLen >= 0)
-							ext = Url.Substring (extLen);
+						int dotIndex = Url.LastIndexOf ('.');
+						if (dotIndex >= 0)
+							ext = Url.Substring (dotIndex);
 					}
 
 					// No extension at all, or one missing from the table, counts as external. Only

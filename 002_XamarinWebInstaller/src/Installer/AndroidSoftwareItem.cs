@@ -889,7 +889,7 @@ namespace Xamarin.Web.Installer.Installer {
 				}
 			}
 
-			urls = urls.DistinctBy(item1 => item1.Url).ToList();
+			urls = urls.DistinctBy(u => u.Url).ToList();
 
 			item.Urls = urls;
 			return item;
@@ -1445,7 +1445,7 @@ namespace Xamarin.Web.Installer.Installer {
 					// and level "27" give "Acme:Default:27". Otherwise the target stays
 					// android-<level>. A read failure is only logged and leaves the plain target.
 					string srcProperties = Path.Combine (basePath, imgSystemDir, "source.properties");
-					string target1 = target;
+					string iniTarget = target;
 					if (File.Exists (srcProperties)) {
 						var props = new JavaProperties ();
 						string addonName = null;
@@ -1465,11 +1465,11 @@ namespace Xamarin.Web.Installer.Installer {
 						imgAbiDisplayName = addonTag;
 						if (!String.IsNullOrEmpty (addonName)) {
 							Log.Debug ("System image in {0} appears to be an add-on. Using three-elemment target", Path.GetDirectoryName (srcProperties));
-							target1 = $"{addonName}:{addonTag}:{avdTarget}";
+							iniTarget = $"{addonName}:{addonTag}:{avdTarget}";
 						}
 					}
 
-					sw.WriteLine ("target={0}", target1);
+					sw.WriteLine ("target={0}", iniTarget);
 				}
 			} catch (Exception ex) {
 				throw new InstallException ($"Failure to write Android Emulator ini file '{configFile}'. You can create an emulator manually using the emulator manager", ex);
