@@ -565,7 +565,7 @@ namespace Xamarin.Web.Installer
 			}
 
 			var request = new NSMutableUrlRequest (new NSUrl (uri.AbsoluteUri));
-			AddCoookiesToRequest (request, cookies);
+			AddCookiesToRequest (request, cookies);
 			var downloadTask = UrlSessionWrapper.CreateDownloadTask (request);
 
 			var downloadServiceItem = new DownloadServiceItem () {
@@ -635,7 +635,7 @@ namespace Xamarin.Web.Installer
 
 			var request = new NSMutableUrlRequest (new NSUrl (uri.AbsoluteUri), NSUrlRequestCachePolicy.ReloadIgnoringLocalAndRemoteCacheData, DefaultTimeout);
 			request.HttpMethod = "HEAD";
-			AddCoookiesToRequest (request, cookies);
+			AddCookiesToRequest (request, cookies);
 
 			// Declared before assignment so the handler can capture it and read its identifier
 			// when called.
@@ -717,7 +717,7 @@ namespace Xamarin.Web.Installer
 		/// When cookies are given, replaces the request's headers with a single Cookie header built
 		/// from the name=value pairs joined by "; "; a null or empty list leaves the request unchanged.
 		/// </summary>
-		void AddCoookiesToRequest (NSMutableUrlRequest request, IEnumerable<WebNameValueItem> cookies = null)
+		void AddCookiesToRequest (NSMutableUrlRequest request, IEnumerable<WebNameValueItem> cookies = null)
 		{
 			if (request == null)
 				throw new ArgumentNullException("request");

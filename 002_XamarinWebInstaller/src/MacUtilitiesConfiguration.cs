@@ -100,7 +100,7 @@ namespace Xamarin.Web.Installer
 			get { return archiveHandler; }
 		}
 		
-		public override string BaseTempSubirectory {
+		public override string BaseTempSubdirectory {
 			get { return stringsProvider.InstallerFlavorName; }
 		}
 		

@@ -173,12 +173,12 @@ namespace Xamarin.Web.Installer
 
             systemDrive = "/";
 
-            if (UtilitiesConfigrationProvider == null) {
+            if (UtilitiesConfigurationProvider == null) {
                 config = new MacUtilitiesConfiguration ();
                 return;
             }
 
-            config = UtilitiesConfigrationProvider.Create () as MacUtilitiesConfiguration;
+            config = UtilitiesConfigurationProvider.Create () as MacUtilitiesConfiguration;
             if (config == null)
                 throw new InvalidOperationException ("Invalid utilities configuration provider");
         }
@@ -462,7 +462,7 @@ namespace Xamarin.Web.Installer
         }
 
         // Must be set before Init() is called!
-        public static IUtilitiesConfigurationProvider UtilitiesConfigrationProvider {
+        public static IUtilitiesConfigurationProvider UtilitiesConfigurationProvider {
             get;
             set;
         }
@@ -546,7 +546,7 @@ namespace Xamarin.Web.Installer
 
         public static string   BaseTempDirectory {
             get {
-                return Path.Combine (Config.TemporaryDirectory, Config.BaseTempSubirectory);
+                return Path.Combine (Config.TemporaryDirectory, Config.BaseTempSubdirectory);
             }
         }
 

@@ -26,7 +26,7 @@ namespace Xamarin.Web.Installer
         public abstract string LocalBasePath { get; }
 		public abstract string LogFilesPath { get; }
         public abstract InstallationArchiveHandler ArchiveHandler { get; }
-		public abstract string BaseTempSubirectory { get; }
+		public abstract string BaseTempSubdirectory { get; }
 		public abstract OperatingSystemInfo OSInformation { get; }
 		public abstract string TemporaryDirectory { get; }
         public abstract string FirstRunContentLocation { get; }
