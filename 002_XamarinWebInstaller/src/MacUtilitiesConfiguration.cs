@@ -32,7 +32,7 @@ namespace Xamarin.Web.Installer
 		/// All three execute bits must be set for a file to count as executable, so a file with
 		/// mode 0700 or 0750 fails IsFileExecutable.
 		/// </summary>
-		const FileAccessPermissions EXECUTABLE_MASK = (FileAccessPermissions)
+		const FileAccessPermissions EXECUTABLE_MASK =
 			(FileAccessPermissions.UserExecute | FileAccessPermissions.GroupExecute | FileAccessPermissions.OtherExecute);
 		
 		readonly static MacInstallationArchiveHandler archiveHandler;

@@ -191,7 +191,7 @@ namespace Xamarin.Web.Installer
 			if (!Enum.IsDefined (typeof (T), v))
 				return defaultValue;
 
-			return (T) (object) Enum.ToObject (typeof (T), v);
+			return (T) Enum.ToObject (typeof (T), v);
 		}
 
 		public static InstallationStatus AsInstallationStatus (this short status)
