@@ -73,18 +73,18 @@ namespace Xamarin.Web.Installer {
 			// Builds "name=value" pairs joined by "; ", e.g. a=1 and b=2 give "a=1; b=2". Null
 			// cookies and cookies with empty values are dropped; with none left, an empty Cookie
 			// header is still added.
-			var sb = string.Empty;
+			var cookieHeader = string.Empty;
 	
 			foreach (var cookie in cookies) {
 				if (cookie != null && !string.IsNullOrEmpty (cookie.Value)) {
-					if (sb.Length > 0) {
-						sb += "; ";
+					if (cookieHeader.Length > 0) {
+						cookieHeader += "; ";
 					}
-					sb += $"{cookie.Name}={cookie.Value}";
+					cookieHeader += $"{cookie.Name}={cookie.Value}";
 				}
 			}
 	
-			request.Headers.Add ("Cookie", sb);
+			request.Headers.Add ("Cookie", cookieHeader);
 		}
 	}
 }

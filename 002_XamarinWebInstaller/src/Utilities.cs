@@ -1325,15 +1325,15 @@ namespace Xamarin.Web.Installer
                     return;
                 }
 
-                string dummy;
-                dummy = parts [0].SafeTrim ();
-                GIT_HASH = string.IsNullOrEmpty (dummy) ? UNKNOWN_GIT_HASH : dummy;
+                string part;
+                part = parts [0].SafeTrim ();
+                GIT_HASH = string.IsNullOrEmpty (part) ? UNKNOWN_GIT_HASH : part;
 
-                dummy = parts [1].SafeTrim ();
-                VERSION_TAG = string.IsNullOrEmpty (dummy) ? "default" : dummy;
+                part = parts [1].SafeTrim ();
+                VERSION_TAG = string.IsNullOrEmpty (part) ? "default" : part;
 
-                dummy = parts [2].SafeTrim ();
-                BUILD_DATE = string.IsNullOrEmpty (dummy) ? GetCurrentDateForVersion () : dummy;
+                part = parts [2].SafeTrim ();
+                BUILD_DATE = string.IsNullOrEmpty (part) ? GetCurrentDateForVersion () : part;
             }
         }
 
@@ -1751,8 +1751,8 @@ namespace Xamarin.Web.Installer
             if (handler == null)
                 throw new ArgumentNullException (nameof (handler));
 
-            foreach (var var in query.Split (new char[]{ '&' })) {
-                string trimmed = var.SafeTrim ();
+            foreach (var variable in query.Split (new char[]{ '&' })) {
+                string trimmed = variable.SafeTrim ();
                 if (string.IsNullOrEmpty (trimmed))
                     continue;
                 
