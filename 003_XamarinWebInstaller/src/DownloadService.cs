@@ -118,7 +118,7 @@ namespace Xamarin.Web.Installer
 		/// Orders by ascending Priority, so lower values download first, with null items before all
 		/// others; List.Sort is unstable, so items of equal priority keep no set order.
 		/// </summary>
-		int CompareWorkItemsDescending (DownloadServiceWorkItem a, DownloadServiceWorkItem b)
+		int CompareWorkItemsByPriority (DownloadServiceWorkItem a, DownloadServiceWorkItem b)
 		{
 			if (a == null)
 				return b == null ? 0 : -1;
@@ -181,7 +181,7 @@ namespace Xamarin.Web.Installer
 			while (!token.IsCancellationRequested) {
 				var workItems = DequeueItems (totalToDownload == 0);
 				if (workItems.Count > 0) {
-					workItems.Sort (CompareWorkItemsDescending);
+					workItems.Sort (CompareWorkItemsByPriority);
 					bool firstDownload = true;
 					try {
 						// A new one-second speed timer per batch, first firing at once; the
@@ -337,22 +337,22 @@ namespace Xamarin.Web.Installer
 			if (totalBytes < 0)
 				totalBytes = 0;
 
-			var dwService = state as CurrentDownloadState;
+			var downloadState = state as CurrentDownloadState;
 
-			if (dwService != null) {
-				dwService.CurrentDownloadSize = (ulong) totalBytes;
-				dwService.CurrentOperation = DownloadServiceOperationKind.Download;
+			if (downloadState != null) {
+				downloadState.CurrentDownloadSize = (ulong) totalBytes;
+				downloadState.CurrentOperation = DownloadServiceOperationKind.Download;
 			}
 
 			// Without both streams nothing is read: the full reported length is counted as
 			// downloaded at once, and one progress event is raised.
 			if (responseStream == null || outputStream == null) {
 				downloadedSoFar += (ulong) totalBytes;
-				if (dwService != null) {
-					dwService.Item.DownloadedSoFar += (ulong) totalBytes;
-					dwService.Item.CurrentUrlDownloadedSoFar += (ulong) totalBytes;
+				if (downloadState != null) {
+					downloadState.Item.DownloadedSoFar += (ulong) totalBytes;
+					downloadState.Item.CurrentUrlDownloadedSoFar += (ulong) totalBytes;
 				}
-				OnProgressUpdate (dwService);
+				OnProgressUpdate (downloadState);
 				return;
 			}
 
@@ -364,13 +364,13 @@ namespace Xamarin.Web.Installer
 
 			while ((read = responseStream.Read (buffer, 0, bufferSize)) > 0) {
 				downloadedSoFar += (ulong) read;
-				if (dwService != null) {
-					dwService.Item.DownloadedSoFar += (ulong) read;
-					dwService.Item.CurrentUrlDownloadedSoFar += (ulong) read;
+				if (downloadState != null) {
+					downloadState.Item.DownloadedSoFar += (ulong) read;
+					downloadState.Item.CurrentUrlDownloadedSoFar += (ulong) read;
 				}
 				outputStream.Write (buffer, 0, read);
 				if (watch.ElapsedMilliseconds >= 1000) {
-					OnProgressUpdate (dwService);
+					OnProgressUpdate (downloadState);
 					watch.Restart ();
 				}
 			}
