@@ -173,12 +173,12 @@ namespace Xamarin.Web.Installer
 
             systemDrive = "/";
 
-            if (UtilitiesConfigrationProvider == null) {
+            if (UtilitiesConfigurationProvider == null) {
                 config = new MacUtilitiesConfiguration ();
                 return;
             }
 
-            config = UtilitiesConfigrationProvider.Create () as MacUtilitiesConfiguration;
+            config = UtilitiesConfigurationProvider.Create () as MacUtilitiesConfiguration;
             if (config == null)
                 throw new InvalidOperationException ("Invalid utilities configuration provider");
         }
@@ -462,7 +462,7 @@ namespace Xamarin.Web.Installer
         }
 
         // Must be set before Init() is called!
-        public static IUtilitiesConfigurationProvider UtilitiesConfigrationProvider {
+        public static IUtilitiesConfigurationProvider UtilitiesConfigurationProvider {
             get;
             set;
         }
@@ -546,7 +546,7 @@ namespace Xamarin.Web.Installer
 
         public static string   BaseTempDirectory {
             get {
-                return Path.Combine (Config.TemporaryDirectory, Config.BaseTempSubirectory);
+                return Path.Combine (Config.TemporaryDirectory, Config.BaseTempSubdirectory);
             }
         }
 
@@ -1325,15 +1325,15 @@ namespace Xamarin.Web.Installer
                     return;
                 }
 
-                string dummy;
-                dummy = parts [0].SafeTrim ();
-                GIT_HASH = string.IsNullOrEmpty (dummy) ? UNKNOWN_GIT_HASH : dummy;
+                string part;
+                part = parts [0].SafeTrim ();
+                GIT_HASH = string.IsNullOrEmpty (part) ? UNKNOWN_GIT_HASH : part;
 
-                dummy = parts [1].SafeTrim ();
-                VERSION_TAG = string.IsNullOrEmpty (dummy) ? "default" : dummy;
+                part = parts [1].SafeTrim ();
+                VERSION_TAG = string.IsNullOrEmpty (part) ? "default" : part;
 
-                dummy = parts [2].SafeTrim ();
-                BUILD_DATE = string.IsNullOrEmpty (dummy) ? GetCurrentDateForVersion () : dummy;
+                part = parts [2].SafeTrim ();
+                BUILD_DATE = string.IsNullOrEmpty (part) ? GetCurrentDateForVersion () : part;
             }
         }
 
@@ -1751,8 +1751,8 @@ namespace Xamarin.Web.Installer
             if (handler == null)
                 throw new ArgumentNullException (nameof (handler));
 
-            foreach (var var in query.Split (new char[]{ '&' })) {
-                string trimmed = var.SafeTrim ();
+            foreach (var variable in query.Split (new char[]{ '&' })) {
+                string trimmed = variable.SafeTrim ();
                 if (string.IsNullOrEmpty (trimmed))
                     continue;
                 
