@@ -294,12 +294,12 @@ namespace MacInstaller {
 
 			// The description uses a looser 1.38 line spacing, is centred, and cannot be selected;
 			// the same clear-and-append pattern as the licence keeps it from duplicating.
-			var paragraphStyle2 = new NSMutableParagraphStyle ();
-			paragraphStyle2.LineHeightMultiple = 1.38f;
-			Description.DefaultParagraphStyle = paragraphStyle2;
+			var descriptionParagraphStyle = new NSMutableParagraphStyle ();
+			descriptionParagraphStyle.LineHeightMultiple = 1.38f;
+			Description.DefaultParagraphStyle = descriptionParagraphStyle;
 			Description.TextStorage.MutableString.SetString(new NSString(string.Empty));
             Description.TextStorage.Append (model.Description);
-            Description.TextStorage.AddAttribute (NSStringAttributeKey.ParagraphStyle, paragraphStyle2, new NSRange (0, Description.TextStorage.Length));
+            Description.TextStorage.AddAttribute (NSStringAttributeKey.ParagraphStyle, descriptionParagraphStyle, new NSRange (0, Description.TextStorage.Length));
             Description.TextStorage.SetAlignment (NSTextAlignment.Center, new NSRange (0, Description.TextStorage.MutableString.Length));
             Description.Editable = false;
             Description.Selectable = false;

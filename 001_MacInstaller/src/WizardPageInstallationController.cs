@@ -705,11 +705,11 @@ namespace MacInstaller {
 							iis.Failure = false;
 							break;
 						}
-					} catch (InstallException ex2) {
-						logException (ex2, softwareItem);
+					} catch (InstallException ex) {
+						logException (ex, softwareItem);
 						// A user cancel is never retried and marks the run as failed straight
 						// away.
-						if (ex2.UserCanceledOperation) {
+						if (ex.UserCanceledOperation) {
 							Log.Info ("User canceled installation of software item '{0}'. Will not retry automatically.", softwareItem.Name);
 							Log.Info ("To install this item, please run the installer again");
 							itemInstalled = retry = false;

@@ -389,10 +389,10 @@ namespace Xamarin.Web.Installer
 
 			layoutManager.HyphenationFactor = 0;
 
-			var typesetterBehavior_CX10_15 = NSTypesetter.DefaultTypesetterBehavior;
+			var defaultTypesetterBehavior = NSTypesetter.DefaultTypesetterBehavior;
 
-			if (typesetterBehavior_CX10_15 != NSTypesetterBehavior.Latest) {
-				layoutManager.TypesetterBehavior = typesetterBehavior_CX10_15;
+			if (defaultTypesetterBehavior != NSTypesetterBehavior.Latest) {
+				layoutManager.TypesetterBehavior = defaultTypesetterBehavior;
 			}
 
 			// Asking for the glyph range forces layout, so the used rectangle read next is filled
